@@ -1,0 +1,19 @@
+using Codon.Domain.Common;
+
+namespace Codon.Application.Abstractions;
+
+/// <summary>Raised when a work item's expected version does not match its current version.</summary>
+public sealed class WorkItemVersionConflictException : Exception
+{
+    public ProjectId ProjectId { get; }
+
+    public WorkItemId WorkItemId { get; }
+
+    /// <summary>
+    /// ExpectedVersion is the version the writer expected; CurrentVersion is the version the item
+    /// has now.
+    /// </summary>
+    public int ExpectedVersion { get; }
+
+    public int CurrentVersion { get; }
+}
