@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace Codon.Domain.Common;
 
 /// <summary>
@@ -10,7 +12,7 @@ public static class Guard
     /// The returned value is trimmed, so callers store the trimmed form: "  abc " becomes "abc". A
     /// whitespace-only value counts as blank.
     /// </summary>
-    public static string NotBlank(string? value, string name) =>
+    public static string NotBlank(string? value, [CallerArgumentExpression(nameof(value))] string name = "") =>
         string.IsNullOrWhiteSpace(value)
             ? throw new DomainException($"{name} is required.")
             : value.Trim();

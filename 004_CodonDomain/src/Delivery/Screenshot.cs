@@ -31,9 +31,9 @@ public sealed class Screenshot : IProjectScoped
 
     public string ContentType { get; private init; }
 
-    public byte[] Image { get; private init; }
+    public byte[] Image { get; private set; }
 
-    public DateTimeOffset CreatedAt { get; private init; }
+    public DateTimeOffset CreatedAt { get; private set; }
 
     public static Screenshot Create(ProjectId projectId, JobId jobId, string target, string contentType, byte[] image)
     {

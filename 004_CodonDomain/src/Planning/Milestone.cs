@@ -33,7 +33,7 @@ public sealed class Milestone : AggregateRoot<MilestoneId>, IProjectScoped
         IEnumerable<MilestoneId>? blockedBy = null)
     {
         // Id must be set before the blocker loop, because the filter below compares against it.
-        var milestone = new Milestone { Id = MilestoneId.New(), ProjectId = projectId, State = MilestoneState.Active };
+        var milestone = new Milestone { Id = MilestoneId.New(), ProjectId = projectId, State = MilestoneState.Open };
         milestone.SetCoreDetails(title, description, dates, epicId);
 
         // A null blockedBy gives an empty list. Repeated ids collapse to one, and the milestone's
@@ -96,19 +96,19 @@ public sealed class Milestone : AggregateRoot<MilestoneId>, IProjectScoped
     public void Close()
     {
         // Closing an already closed milestone is a no-op and raises no second event.
-        if (State == MilestoneState.Closed)
+        if (State == MilestoneState.Delivered)
             return;
 
-        State = MilestoneState.Closed;
+        State = MilestoneState.Delivered;
         Raise(new MilestoneClosed(Id, ProjectId, DateTimeOffset.UtcNow));
     }
 
     public void Reopen()
     {
-        if (State == MilestoneState.Active)
+        if (State == MilestoneState.Open)
             return;
 
-        State = MilestoneState.Active;
+        State = MilestoneState.Open;
         Raise(new MilestoneReopened(Id, ProjectId, DateTimeOffset.UtcNow));
     }
 

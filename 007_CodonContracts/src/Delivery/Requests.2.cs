@@ -24,14 +24,3 @@ public static class RollbackReason
 {
     public const int MaxLength = 1000;
 }
-
-/// <summary>
-/// Members carry explicit numbers, so Unbudgeted is 0 and default(SpendStatus) means unbudgeted.
-/// </summary>
-public enum SpendStatus
-{
-    Unbudgeted = 0,
-    WithinBudget = 1,
-    Warning = 2,
-    Breached = 3
-}

@@ -1,7 +1,6 @@
 namespace Codon.Contracts.Projects;
 
 using Codon.Contracts.Delivery;
-using Codon.Domain.Work;
 
 /// <summary>
 /// One-view summary of a project for the web control plane's Home tab.

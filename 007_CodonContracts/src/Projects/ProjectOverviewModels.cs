@@ -1,4 +1,3 @@
-using Codon.Domain.ProjectOverview;
 
 namespace Codon.Contracts.Projects;
 

@@ -1,4 +1,3 @@
-using Codon.Contracts.Agents;
 
 namespace Codon.Contracts.Providers;
 

@@ -1,0 +1,9 @@
+namespace Codon.Domain.Docs;
+
+public enum DocPageEditorKind
+{
+    Human,
+    AgentJob,
+    Assistant,
+    DocsPass
+}
