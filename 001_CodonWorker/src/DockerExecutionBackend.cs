@@ -1,4 +1,3 @@
-using Codon.Agents.Text;
 using Codon.Worker.Contracts;
 
 namespace Codon.Worker;

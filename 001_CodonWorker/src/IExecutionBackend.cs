@@ -49,7 +49,7 @@ public interface IExecutionBackend
     /// <param name="preserveWorkspace">A definitive answer is delivered next: the files must outlive
     /// the worker so the answer can be produced from them. False on every failure path, which leaves
     /// no other chance to delete.</param>
-    Task CleanupAsync(bool preserveWorkspace, CancellationToken ct);
+    Task CleanupAsync(bool preserveWorkspace, CancellationToken ct = default);
 
     /// <summary>
     /// Runs one program with separate arguments; no shell is involved unless file is one. With a

@@ -32,7 +32,7 @@ public sealed class JobReporter(
         StatusAsync(status, detail, mergeOutcome: null, cancellationToken);
 
     public Task StatusAsync(
-        string status, string detail, MergeOutcome? mergeOutcome, CancellationToken cancellationToken) =>
+        string status, string detail, MergeOutcome? mergeOutcome, CancellationToken cancellationToken = default) =>
         send(
             new WorkerMessage { JobStatus = new JobStatusUpdate
             {
@@ -41,7 +41,7 @@ public sealed class JobReporter(
             } },
             cancellationToken);
 
-    public Task EventAsync(string kind, string text, CancellationToken cancellationToken) =>
+    public Task EventAsync(string kind, string text, CancellationToken cancellationToken = default) =>
         send(
             new WorkerMessage { JobEvent = new JobTelemetry { JobId = jobId, Kind = kind, Text = Scrub(text), Data = string.Empty } },
             cancellationToken);

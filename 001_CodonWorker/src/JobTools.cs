@@ -173,7 +173,7 @@ public sealed class JobTools(
     {
         // The notes refspecs are gathered here and passed into the same push request as the
         // branch, so the notes travel with it and are not pushed separately.
-        IReadOnlyList<string> notesRef = await CodonNotes.PushRefSpecsAsync(workspace, branch, pushed: true, options.CommandTimeout, cancellationToken);
+        IReadOnlyList<string> notesRef = await CodonNotes.PushRefSpecsAsync(workspace, branch, includeNotes: true, options.CommandTimeout, cancellationToken);
         VerifiedPush outcome = await CodonNotes.VerifiedPushAsync(workspace, _remote, branch, notesRef, options.CommandTimeout, cancellationToken);
         // Ok with a non-null NotesPush means the branch landed but the notes ref did not. The push
         // is still reported to the model as a success, and only the job event records the lost

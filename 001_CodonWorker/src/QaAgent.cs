@@ -246,7 +246,7 @@ public sealed class QaTools
         _options = options;
         _reporter = reporter;
         _reasonReader = new ReasonTools(workspace, options);
-        _terminals = new Terminals(backend, sessionId: string.Empty, options, reporter);
+        _terminals = new Terminals(backend, string.Empty, options, reporter);
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 internal static class Sandbox
 {
     /// <summary>The dockerfile's name at a repository root.</summary>
-    public const string DockerfileName = "codon-sandbox.dockerfile";
+    public const string Dockerfile = "codon-sandbox.dockerfile";
 
     /// <summary>The default image tag's name.</summary>
     public const string DefaultImageTag = "codon-default:latest";
@@ -37,7 +37,7 @@ internal static class Sandbox
 
     /// <summary>Whether <paramref name="workspace"/> ships a sandbox dockerfile.</summary>
     public static bool HasDockerfile(string workspace)
-        => File.Exists(Path.Combine(workspace, DockerfileName));
+        => File.Exists(Path.Combine(workspace, Dockerfile));
 
     /// <summary>Whether Docker is installed and its daemon is reachable.</summary>
     public static Task<bool> DockerAvailableAsync(CancellationToken cancellationToken)
@@ -189,7 +189,7 @@ internal static class Sandbox
     {
         // The dockerfile must exist. On this path the legacy branch reads it and throws if it is
         // absent.
-        var dockerfile = Path.Combine(workspace, DockerfileName);
+        var dockerfile = Path.Combine(workspace, Dockerfile);
         if (await BuildxAvailableAsync())
         {
             // The workspace doubles as the build context: the dockerfile's COPY/ADD directives resolve

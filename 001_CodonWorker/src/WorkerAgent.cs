@@ -116,7 +116,8 @@ public static class WorkerAgent
                 DisplayName: "Reviewer",
                 Description: "Reviews a change for correctness and the project's code rules.",
                 Prompt: ReviewerPrompt(backend),
-                Tools: ["read"]),
+                Model: null,
+                ToolNames: ["read"]),
         ],
     };
 
