@@ -42,7 +42,8 @@ public static class ImageFit
             return (image, mime);
         }
 
-        using var bitmap = SKBitmap.Decode(image);
+        using var codec = SKCodec.Create(new SKMemoryStream(image));
+        using var bitmap = codec is null ? null : SKBitmap.Decode(codec);
         if (bitmap is null)
         {
             return (image, mime);
