@@ -8,9 +8,6 @@ using Codon.Domain.Delivery;
 
 namespace Codon.Application.Delivery;
 
-/// <summary>Every runner credential and coordination row, with the runner client behind each, if any.</summary>
-public sealed record ListWorkersQuery() : IQuery<IReadOnlyList<WorkerView>>;
-
 /// <summary>
 /// Admin-only listing. Rows come out in three groups: pairing-code tokens in repository order, then
 /// device-linked nodes, then coordination nodes.

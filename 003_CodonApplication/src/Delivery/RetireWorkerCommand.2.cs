@@ -7,12 +7,6 @@ using Codon.Domain.Delivery;
 
 namespace Codon.Application.Delivery;
 
-/// <summary>
-/// Removes a connected runner — revokes its token (or, for a user-linked container, its device
-/// token), cancels its in-flight work and deletes the node.
-/// </summary>
-public sealed record RetireWorkerCommand(WorkerNodeId NodeId) : ICommand;
-
 public sealed class RetireWorkerCommandHandler : ICommandHandler<RetireWorkerCommand, Unit>
 {
     private readonly IWorkerNodeRepository _workers;

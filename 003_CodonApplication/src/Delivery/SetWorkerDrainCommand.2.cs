@@ -7,11 +7,6 @@ using Codon.Domain.Delivery;
 
 namespace Codon.Application.Delivery;
 
-/// <summary>
-/// Toggles whether a runner takes new claims.
-/// </summary>
-public sealed record SetWorkerDrainCommand(WorkerNodeId NodeId, bool Draining) : ICommand;
-
 public sealed class SetWorkerDrainCommandHandler : ICommandHandler<SetWorkerDrainCommand, Unit>
 {
     private readonly IWorkerNodeRepository _workers;

@@ -7,17 +7,10 @@ using Codon.Domain.Diagnostics;
 
 namespace Codon.Application.Diagnostics;
 
-/// <summary>
-/// Remove a tool report outright — the platform-admin clean-up beside triage.
-/// Refused when other reports are still pointing at this one as their
-/// canonical, so a triage link never silently breaks.
-/// </summary>
-public sealed record DeleteToolReportCommand(ToolReportId Id) : ICommand;
-
 public sealed class DeleteToolReportCommandHandler(
     IToolReportRepository reports,
     IPlatformAdminPolicy admin,
-    IUnitOfWork unitOfWork) : ICommandHandler<DeleteToolReportCommand>
+    IUnitOfWork unitOfWork) : ICommandHandler<DeleteToolReportCommand, Unit>
 {
     public async Task<Unit> HandleAsync(DeleteToolReportCommand command, CancellationToken cancellationToken)
     {

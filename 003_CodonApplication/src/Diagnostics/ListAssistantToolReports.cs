@@ -6,10 +6,6 @@ using Codon.Domain.Diagnostics;
 
 namespace Codon.Application.Diagnostics;
 
-/// <summary>The list of tool reports, for the assistant.</summary>
-public sealed record ListAssistantToolReportsQuery(ToolReportStatus? Status, string? ToolName, int? Limit)
-    : IQuery<AssistantToolReportListView>;
-
 public sealed class ListAssistantToolReportsQueryHandler(
     IToolReportRepository reports,
     AssistantToolReportAccessGuard guard) : IQueryHandler<ListAssistantToolReportsQuery, AssistantToolReportListView>

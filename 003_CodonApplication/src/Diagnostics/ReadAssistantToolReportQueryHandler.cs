@@ -6,9 +6,6 @@ using Codon.Domain.Diagnostics;
 
 namespace Codon.Application.Diagnostics;
 
-/// <summary>One full tool report, for the assistant.</summary>
-public sealed record ReadAssistantToolReportQuery(Guid ReportId) : IQuery<ToolReportView>;
-
 public sealed class ReadAssistantToolReportQueryHandler(
     IToolReportRepository reports,
     AssistantToolReportAccessGuard guard) : IQueryHandler<ReadAssistantToolReportQuery, ToolReportView>

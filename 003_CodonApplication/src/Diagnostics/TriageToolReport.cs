@@ -62,13 +62,8 @@ public sealed class TriageToolReportService(
     }
 }
 
-/// <summary>Triage one tool report. (Platform-admin triage.)</summary>
-public sealed record TriageToolReportCommand(
-    ToolReportId Id, ToolReportStatus Status, string? Resolution, ToolReportId? CanonicalReportId)
-    : ICommand;
-
 public sealed class TriageToolReportCommandHandler(
-    TriageToolReportService triage, IPlatformAdminPolicy admin, ICurrentUser user) : ICommandHandler<TriageToolReportCommand>
+    TriageToolReportService triage, IPlatformAdminPolicy admin, ICurrentUser user) : ICommandHandler<TriageToolReportCommand, Unit>
 {
     public async Task<Unit> HandleAsync(TriageToolReportCommand command, CancellationToken cancellationToken)
     {
@@ -80,16 +75,6 @@ public sealed class TriageToolReportCommandHandler(
         return Unit.Value;
     }
 }
-
-/// <summary>
-/// Triage several tool reports in one call — the same status, resolution and
-/// optionally the same canonical report, applied to every one. (Platform-admin
-/// triage.)
-/// </summary>
-public sealed record TriageToolReportsCommand(
-    IReadOnlyList<ToolReportId> Ids, ToolReportStatus Status,
-    string? Resolution, ToolReportId? CanonicalReportId)
-    : ICommand<IReadOnlyList<ToolReportTriageOutcome>>;
 
 public sealed class TriageToolReportsCommandHandler(
     TriageToolReportService triage, IPlatformAdminPolicy admin, ICurrentUser user)
@@ -129,15 +114,6 @@ public sealed class TriageToolReportsCommandHandler(
         }
     }
 }
-
-/// <summary>
-/// Triage one or more tool reports from an assistant run, one by one, each
-/// with its own outcome.
-/// </summary>
-public sealed record TriageAssistantToolReportsCommand(
-    IReadOnlyList<ToolReportId> Ids, ToolReportStatus Status,
-    string? Resolution, ToolReportId? CanonicalReportId)
-    : ICommand<IReadOnlyList<ToolReportTriageOutcome>>;
 
 public sealed partial class TriageAssistantToolReportsCommandHandler(
     IToolReportRepository reports,

@@ -18,24 +18,3 @@ namespace Codon.Application.Docs;
 /// difference (and isn't meant to).
 /// </summary>
 public sealed record GetDocPageQuery(ProjectId ProjectId, DocPageId DocPageId) : IQuery<DocPageView>;
-
-public sealed class GetDocPageQueryHandler : IQueryHandler<GetDocPageQuery, DocPageView>
-{
-    private readonly IDocPageRepository _pages;
-    private readonly IProjectAccessPolicy _access;
-
-    public GetDocPageQueryHandler(IDocPageRepository pages, IProjectAccessPolicy access)
-    {
-        _pages = pages;
-        _access = access;
-    }
-
-    public async Task<DocPageView> HandleAsync(GetDocPageQuery query, CancellationToken cancellationToken)
-    {
-        await _access.EnsureCanAccessAsync(query.ProjectId, cancellationToken);
-
-        var page = await DocPageCommands.LoadAsync(_pages, query.DocPageId, query.ProjectId, cancellationToken);
-
-        return DocPageContracts.ToDocumentView(page);
-    }
-}

@@ -17,24 +17,3 @@ namespace Codon.Application.Docs;
 /// that never existed.
 /// </summary>
 public sealed record ListDocPageHistoryQuery(ProjectId ProjectId, DocPageId DocPageId) : IQuery<IReadOnlyList<DocPageHistoryEntryView>>;
-
-public sealed class ListDocPageHistoryQueryHandler : IQueryHandler<ListDocPageHistoryQuery, IReadOnlyList<DocPageHistoryEntryView>>
-{
-    private readonly IDocPageRepository _pages;
-    private readonly IProjectAccessPolicy _access;
-
-    public ListDocPageHistoryQueryHandler(IDocPageRepository pages, IProjectAccessPolicy access)
-    {
-        _pages = pages;
-        _access = access;
-    }
-
-    public async Task<IReadOnlyList<DocPageHistoryEntryView>> HandleAsync(ListDocPageHistoryQuery query, CancellationToken cancellationToken)
-    {
-        await _access.EnsureCanAccessAsync(query.ProjectId, cancellationToken);
-
-        var page = await DocPageCommands.LoadAsync(_pages, query.DocPageId, query.ProjectId, cancellationToken);
-
-        return page.History.Select(DocPageContracts.ToHistoryEntryView).ToList();
-    }
-}

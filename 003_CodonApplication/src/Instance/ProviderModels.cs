@@ -21,20 +21,6 @@ public sealed record ListProviderModelsQuery(string? BaseUrl, string? ApiKey, bo
 
 public sealed record ListProjectProviderModelsQuery(ProjectId ProjectId) : IQuery<ProviderModelsResult>;
 
-/// <summary>Resolves a provider host name to its addresses so a probe can be screened.</summary>
-/// <remarks>
-/// An interface rather than a call to <see cref="Dns"/> directly, so the host screening can be
-/// unit tested without the network. <see cref="SystemProviderHostResolver"/> is the only caller of
-/// the real resolver.
-/// </remarks>
-public interface IProviderHostResolver
-{
-    /// <summary>
-    /// The injection point for host screening, so tests can supply addresses without DNS.
-    /// </summary>
-    Task<IReadOnlyList<IPAddress>> ResolveAsync(string host, CancellationToken cancellationToken);
-}
-
 public sealed class SystemProviderHostResolver : IProviderHostResolver
 {
     public async Task<IReadOnlyList<IPAddress>> ResolveAsync(string host, CancellationToken cancellationToken)
