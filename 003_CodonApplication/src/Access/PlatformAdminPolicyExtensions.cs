@@ -1,4 +1,3 @@
-using Codon.Contracts.Admin;
 using Codon.Domain.Common;
 
 namespace Codon.Application.Access;

@@ -86,7 +86,7 @@ internal static class ProjectAccessVerdicts
     {
         // A faulted check rethrows here rather than turning into Denied. ConfigureAwait(false)
         // means the continuation needs no captured context.
-        return await granted.ConfigureAwait(false) ? ProjectAccessVerdict.Allowed : ProjectAccessVerdict.Denied;
+        return await granted.ConfigureAwait(false) ? ProjectAccessVerdict.Granted : ProjectAccessVerdict.Denied;
     }
 }
 

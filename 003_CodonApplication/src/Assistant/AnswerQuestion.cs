@@ -90,7 +90,7 @@ public sealed class AnswerQuestionCommandHandler : ICommandHandler<AnswerQuestio
 
             // Record the answer on the run's timeline, and tell any other open client that it's
             // answered (clears the prompt) and that the run is busy again (unlocks its controls).
-            var answered = await this.events.AppendAsync(active.Id, RunEventKind.AnswerReceived, data: json, cancellationToken: cancellationToken);
+            var answered = await this.events.AppendAsync(active.Id, RunEventKind.QuestionAnswered, data: json, cancellationToken: cancellationToken);
             // This is published after the append, so clients receive the event as it was stored.
             await this.publisher.PublishEventAsync(conversation.Id, answered.ToView(), cancellationToken);
             // Activity is re-derived after TryAnswer has taken the pending entry, so the answered

@@ -24,7 +24,7 @@ public static class AssistantActivitySource
         // The coordinator is in-process, so its pending question is read only after the repository
         // says a run is active.
         return coordinator.HasPendingQuestion(projectId)
-            ? Contracts.Assistant.AssistantActivityState.AwaitingInput
-            : Contracts.Assistant.AssistantActivityState.Running;
+            ? Contracts.Assistant.AssistantActivityState.WaitingForAnswer
+            : Contracts.Assistant.AssistantActivityState.Working;
     }
 }

@@ -7,10 +7,10 @@ namespace Codon.Application.Assistant;
 /// <para>
 /// The client consumes it in two after-seq trips (Compaction watermark — persisted by that event —
 /// sits on <see cref="RunEvent"/>): the event-count progress disclosure
-/// (<see cref="RunEventKind.ToolCall"/> / <see cref="RunEventKind.ToolResult"/> /
+/// (<see cref="RunEventKind.ToolStarted"/> / <see cref="RunEventKind.ToolCompleted"/> /
 /// <see cref="RunEventKind.Info"/> / <see cref="RunEventKind.Error"/> /
 /// <see cref="RunEventKind.Compaction"/>, a bounded window per poll) and the
-/// "Show detail" trace (that plus the <see cref="RunEventKind.AssistantText" /> chunks and
+/// "Show detail" trace (that plus the <see cref="RunEventKind.TextDelta" /> chunks and
 /// <see cref="RunEventKind.Reasoning"/> exchanges — a second after-seq pass — behind the explicit
 /// turn toggle).
 /// </para></summary>

@@ -25,7 +25,7 @@ public static class PendingQuestions
 
         // Only this run's events count, so the collection may also hold other runs' events.
         // Repeated answers for one id count once.
-        foreach (var @event in events.Where(@event => @event.RunId == runId && @event.Kind == RunEventKind.AnswerReceived))
+        foreach (var @event in events.Where(@event => @event.RunId == runId && @event.Kind == RunEventKind.QuestionAnswered))
         {
             answered.Add(QuestionId(@event.Data));
         }
@@ -34,7 +34,7 @@ public static class PendingQuestions
         // whose id matches no question changes nothing.
         return events.Any(@event =>
             @event.RunId == runId
-            && @event.Kind == RunEventKind.AskedQuestion
+            && @event.Kind == RunEventKind.QuestionAsked
             && !answered.Contains(QuestionId(@event.Data)));
     }
 

@@ -50,9 +50,9 @@ public sealed class AppNotificationComposer
             JobId: job.Id.Value,
             RunId: job.RunId.Value,
             MilestoneId: null,
-            WorkItemId: null,
-            CreatedAt: DateTimeOffset.UtcNow,
-            Action: job.Kind is JobKind.MilestoneIntegrationMerge or JobKind.MilestoneRevert
+            ConversationId: null,
+            OccurredAt: DateTimeOffset.UtcNow,
+            Action: job.Kind is JobKind.MilestoneMerge or JobKind.MilestoneRevert
                 ? null
                 : "retry-job");
         // Publishes to the project group first. If that throws, no phone push is sent.
@@ -67,8 +67,8 @@ public sealed class AppNotificationComposer
     public async Task RunOutcomeAsync(
         DevelopmentRun run,
         string kind,
-        string detail,
-        string action,
+        string? detail = null,
+        string? action = null,
         string? message = null,
         CancellationToken cancellationToken = default)
     {
@@ -88,9 +88,9 @@ public sealed class AppNotificationComposer
             JobId: null,
             RunId: run.Id.Value,
             MilestoneId: milestone?.Id.Value ?? run.MilestoneId.Value,
-            WorkItemId: null,
+            ConversationId: null,
             Action: action,
-            CreatedAt: DateTimeOffset.UtcNow);
+            OccurredAt: DateTimeOffset.UtcNow);
 
         await _notifier.PublishNotificationAsync(run.ProjectId, notification, cancellationToken);
         await SignalDeviceAsync(notification, run.Id.Value, cancellationToken);
@@ -113,9 +113,9 @@ public sealed class AppNotificationComposer
             JobId: null,
             RunId: runId,
             MilestoneId: null,
-            WorkItemId: conversationId,
+            ConversationId: conversationId,
             Action: null,
-            CreatedAt: DateTimeOffset.UtcNow);
+            OccurredAt: DateTimeOffset.UtcNow);
 
         // The push links to the assistant conversation rather than the schedule, so this calls the
         // signaller directly instead of using SignalDeviceAsync.
@@ -141,9 +141,9 @@ public sealed class AppNotificationComposer
             JobId: job.Id.Value,
             RunId: job.RunId.Value,
             MilestoneId: null,
-            WorkItemId: null,
+            ConversationId: null,
             Action: null,
-            CreatedAt: DateTimeOffset.UtcNow);
+            OccurredAt: DateTimeOffset.UtcNow);
 
         await _notifier.PublishNotificationAsync(job.ProjectId, notification, cancellationToken);
         await SignalDeviceAsync(notification, job.RunId.Value, cancellationToken);
@@ -161,9 +161,9 @@ public sealed class AppNotificationComposer
             JobId: null,
             RunId: null,
             MilestoneId: null,
-            WorkItemId: null,
+            ConversationId: null,
             Action: null,
-            CreatedAt: DateTimeOffset.UtcNow);
+            OccurredAt: DateTimeOffset.UtcNow);
 
         await _notifier.PublishNotificationAsync(projectId, notification, cancellationToken);
     }
@@ -216,11 +216,11 @@ public sealed class AppNotificationComposer
     /// </summary>
     private static string JobTitle(JobKind kind) => kind switch
     {
-        JobKind.MilestoneIntegrationMerge => "Milestone merge",
+        JobKind.MilestoneMerge => "Milestone merge",
         JobKind.MilestoneRevert => "Milestone revert",
         JobKind.SecurityReview => "Security review",
         JobKind.ApplicationTesting => "Application testing",
-        JobKind.DocumentationPass => "Docs pass",
+        JobKind.Docs => "Docs pass",
         _ => "Work item",
     };
 

@@ -142,8 +142,8 @@ public sealed partial class CancelDevelopmentRunCommandHandler : ICommandHandler
         await _composer.RunOutcomeAsync(
             run,
             "run-cancelled",
-            actor: null,
-            jobId: null,
+            detail: null,
+            action: null,
             message: null,
             cancellationToken);
         return Unit.Value;

@@ -51,7 +51,7 @@ internal static class DeliveryViews
         return new DevelopmentRunView(
             run.Id.Value, run.MilestoneId.Value, milestoneTitle ?? string.Empty, run.BaseBranch, run.IntegrationBranch,
             LocalCheckoutPath(run, currentUserId), executor.ToString(),
-            ServerBuiltDesktopUrl: executor == RunExecutorKind.Native || run.LocalCheckoutPath.Length == 0,
+            ExecutorOnline: executor == RunExecutorKind.Native || run.LocalCheckoutPath.Length == 0,
             run.Status.ToString(),
             run.Stage.ToString(),
             run.FlagReason,
@@ -131,10 +131,10 @@ internal static class DeliveryViews
     /// </summary>
     public static string JobTitle(JobKind kind) => kind switch
     {
-        JobKind.Revert => "Milestone revert",
+        JobKind.MilestoneRevert => "Milestone revert",
         JobKind.SecurityReview => "Security review",
         JobKind.ApplicationTesting => "Application testing",
-        JobKind.DocsPass => "Docs pass",
+        JobKind.Docs => "Docs pass",
         _ => "Milestone merge"
     };
 

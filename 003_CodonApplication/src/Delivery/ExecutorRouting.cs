@@ -92,7 +92,7 @@ public static class ExecutorRouting
         // A non-native job that needs no container features passes on any backend. One that needs
         // them requires both the ContainerFeatures flag and the Container backend.
         return !requirement.RequiresContainerFeatures
-               || (capabilities.ContainerFeatures && capabilities.Backends.Contains(WorkerExecutionBackend.Container));
+               || (capabilities.ContainerFeatures && capabilities.Backends.Contains(WorkerExecutionBackend.Docker));
     }
 
     /// <summary>

@@ -47,11 +47,11 @@ public sealed class GetCommitReasonsQueryHandler : IQueryHandler<GetCommitReason
         }
 
         var records = await _reasons.ListForPathAsync(query.ProjectId, query.Path, cancellationToken);
-        // No reasons recorded for the path gives Found false, which callers can tell apart from
-        // Found true with an empty list.
+        // No reasons recorded for the path gives HasRecordedReason false, which callers can tell apart from
+        // HasRecordedReason true with an empty list.
         if (records.Count == 0)
         {
-            return new(Found: false, Reasons: []);
+            return new(HasRecordedReason: false, Reasons: []);
         }
 
         // Narrow to the reasons whose commit produced the queried lines; when the lines cannot
@@ -69,8 +69,8 @@ public sealed class GetCommitReasonsQueryHandler : IQueryHandler<GetCommitReason
             .Select(CommitReasonQueries.ToView)
             .ToArray();
 
-        // Found stays true even when every reason was filtered away, because reasons exist but no
+        // HasRecordedReason stays true even when every reason was filtered away, because reasons exist but no
         // recorded commit produced these lines.
-        return new(Found: true, Reasons: views);
+        return new(HasRecordedReason: true, Reasons: views);
     }
 }

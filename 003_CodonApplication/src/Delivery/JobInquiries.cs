@@ -1,7 +1,6 @@
 using Codon.Application.Abstractions.Messaging;
 using Codon.Contracts.Delivery;
 using Codon.Application.Abstractions.Persistence;
-using Codon.Contracts.Common;
 using Codon.Domain.Common;
 using Codon.Domain.Delivery;
 

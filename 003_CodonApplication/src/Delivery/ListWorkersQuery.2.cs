@@ -60,7 +60,7 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
                 byToken.Remove(token.Id);
             }
 
-            // Every pairing token is listed, matched or not; an unmatched one shows Status "Never"
+            // Every pairing token is listed, matched or not; an unmatched one shows Connection "Never"
             // with zero capacity and zero claims.
             result.Add(await BuildViewAsync(
                 tokenId: token.Id.Value,
@@ -69,8 +69,8 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
                 createdAt: token.CreatedAt,
                 expiresAt: token.ExpiresAt,
                 lastUsedAt: token.LastUsedAt,
-                revoked: token.Revoked,
-                active: !token.Revoked && token.ExpiresAt > now,
+                revoked: token.RevokedAt is not null,
+                active: token.RevokedAt is null && token.ExpiresAt > now,
                 node: node,
                 now: now,
                 cancellationToken: cancellationToken));
@@ -93,12 +93,12 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
                 createdAt: token.CreatedAt,
                 expiresAt: null,
                 lastUsedAt: token.LastUsedAt,
-                revoked: token.Revoked,
-                active: !token.Revoked,
+                revoked: token.RevokedAt is not null,
+                active: token.RevokedAt is null,
                 node: node,
                 now: now,
                 cancellationToken: cancellationToken,
-                ownerExternalId: token.OwnerExternalId));
+                ownerExternalId: token.CreatedByExternalId));
         }
 
         // Coordination rows carry no credential of their own, so they are listed from the node itself.
@@ -115,7 +115,7 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
                 tokenId: node.Id.Value,
                 kind: "coordination",
                 label: node.Name,
-                createdAt: node.EnrolledAt,
+                createdAt: node.CreatedAt,
                 expiresAt: null,
                 lastUsedAt: null,
                 revoked: false,
@@ -125,7 +125,8 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
                 cancellationToken: cancellationToken));
         }
 
-        return result;
+        // Revoked rows are left out unless the query asks for them.
+        return query.IncludeRevoked ? result : [.. result.Where(view => !view.Revoked)];
     }
 
     private async Task<WorkerView> BuildViewAsync(
@@ -133,7 +134,7 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
         DateTimeOffset? lastUsedAt, bool revoked, bool active, WorkerNode? node, DateTimeOffset now,
         CancellationToken cancellationToken, string? ownerExternalId = null)
     {
-        // Claimed costs one job query for each row that has a node.
+        // Running costs one job query for each row that has a node.
         var claimed = node is null ? 0 : (await _jobs.ListActiveByWorkerAsync(node.Id, cancellationToken)).Count;
 
         // Backends are lowercased and sorted ordinally so their order is stable between calls;
@@ -148,11 +149,11 @@ public sealed class ListWorkersQueryHandler : IQueryHandler<ListWorkersQuery, IR
             Revoked: revoked,
             Active: active,
             NodeId: node?.Id.Value,
-            Status: node?.Status.ToString() ?? "Never",
-            Name: node?.Name,
+            Connection: node?.Status.ToString() ?? "Never",
+            WorkerName: node?.Name,
             Labels: node?.Labels ?? [],
             Capacity: node?.Capacity ?? 0,
-            Claimed: claimed,
+            Running: claimed,
             Draining: node?.Draining ?? false,
             LastHeartbeatAt: node?.LastHeartbeatAt,
             Platform: node?.Capabilities?.Platform,

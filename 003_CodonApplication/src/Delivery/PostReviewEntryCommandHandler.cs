@@ -35,7 +35,7 @@ public sealed class PostReviewEntryCommandHandler(
         // The thread is open only while the job is not Completed, Failed or Cancelled, has a work
         // item, and is Implementing or Fixing. Failing any of these rejects the post before
         // anything is stored.
-        var isClosed = job.Status is JobStatus.Completed or JobStatus.Failed or JobStatus.Cancelled
+        var isClosed = job.Status is JobStatus.Succeeded or JobStatus.Failed or JobStatus.Cancelled
             || job.WorkItemId is null || job.Phase is not (JobPhase.Implementing or JobPhase.Fixing);
         if (isClosed)
         {

@@ -25,7 +25,7 @@ public sealed class RetryMilestoneCommandHandler(
         await access.EnsureCanAccessAsync(run.ProjectId, cancellationToken);
         // Any stage other than NeedsAttention is rejected before the run is touched, so
         // ResumeFromFlag only ever sees a flagged run.
-        if (run.Stage != RunStage.NeedsAttention)
+        if (run.Stage != RunStage.AwaitingHuman)
         {
             throw new DomainException("Only a milestone that needs attention can be retried.");
         }

@@ -124,8 +124,8 @@ public sealed partial class RollbackMilestoneCommandHandler : ICommandHandler<Ro
         await _composer.RunOutcomeAsync(
             run,
             "milestone-rollback-requested",
-            actor: null,
-            jobId: null,
+            detail: null,
+            action: null,
             message: null,
             cancellationToken);
         return Unit.Value;

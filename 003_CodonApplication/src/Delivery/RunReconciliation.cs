@@ -24,7 +24,7 @@ public static class RunReconciliation
         DevelopmentRun run, IReadOnlyCollection<Job> runJobs, IEnumerable<WorkItem> projectItems, bool ignoreStage = false)
     {
         // Outside the development stage nothing is reported unless the caller asks for it.
-        if (!ignoreStage && run.Stage != RunStage.Development)
+        if (!ignoreStage && run.Stage != RunStage.Developing)
         {
             return [];
         }
@@ -138,6 +138,6 @@ public static class RunReconciliation
 
     /// <summary>Whether a job has reached a resting status, so the run need not wait on it.</summary>
     public static bool IsTerminal(JobStatus status)
-        => status is JobStatus.Completed or JobStatus.Failed or JobStatus.Stopped or JobStatus.Cancelled
+        => status is JobStatus.Succeeded or JobStatus.Failed or JobStatus.Stopped or JobStatus.Cancelled
             or JobStatus.Degraded;
 }

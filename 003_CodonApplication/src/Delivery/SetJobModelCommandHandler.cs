@@ -53,8 +53,8 @@ public sealed class SetJobModelCommandHandler(
         return DeliveryViews.ToView(
             job,
             await TitleAsync(job, workItems, cancellationToken),
-            waitingReason: null,
-            hasPendingApproval: pendingJobId.Contains(job.Id));
+            waiting: null,
+            approvalPending: pendingJobId.Contains(job.Id));
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ public sealed class SubmitToolReportCommandHandler(
         await unitOfWork.SaveChangesAsync(cancellationToken);
 
         return new ToolReportOutcome(
-            ToolReportOutcomeKind.Filed,
+            ToolReportOutcomeKind.Created,
             report.Id.Value,
             $"Report submitted to the platform maintainers (id {report.Id.Value}, raised "
             + $"{report.CreatedAt:yyyy-MM-dd})." + KnownReports(toolName, [report, .. ownForTool]) + Guidance);

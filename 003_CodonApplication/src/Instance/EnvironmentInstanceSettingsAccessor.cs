@@ -40,7 +40,7 @@ public sealed class EnvironmentInstanceSettingsAccessor : IInstanceSettingsAcces
     /// on.
     /// </summary>
     public Task<string?> GetRoleModelAsync(ModelRole role, CancellationToken cancellationToken = default) =>
-        Task.FromResult(RoleModelRouting.Resolve(role, projectModel: null, _ai.Value.Model));
+        Task.FromResult(RoleModelRouting.Resolve(role, settings: null, _ai.Value.Model));
 
     /// <summary>
     /// The project settings and any job override are passed on, but there is no phase model at
@@ -52,7 +52,7 @@ public sealed class EnvironmentInstanceSettingsAccessor : IInstanceSettingsAcces
         ProjectSettings project,
         string? jobOverride = null,
         CancellationToken cancellationToken = default) =>
-        Task.FromResult(RoleModelRouting.ResolveJob(kind, phase, project, phaseModel: null, _ai.Value.Model, jobOverride));
+        Task.FromResult(RoleModelRouting.ResolveJob(kind, phase, project, settings: null, _ai.Value.Model, jobOverride));
 
     /// <summary>
     /// Delivery, report tool and telemetry settings are not read from configuration. Each call

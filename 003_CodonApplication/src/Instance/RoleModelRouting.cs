@@ -36,7 +36,7 @@ public static class RoleModelRouting
         JobKind.Review or JobKind.Qa => ModelRole.Qa,
         JobKind.Build => ModelRole.Coder,
         JobKind.Docs => ModelRole.Docs,
-        _ => phase == JobPhase.Review ? ModelRole.Reviewer : ModelRole.Coder,
+        _ => phase == JobPhase.Reviewing ? ModelRole.Reviewer : ModelRole.Coder,
     };
 
     public static string? ResolveJob(

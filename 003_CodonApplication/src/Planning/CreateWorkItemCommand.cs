@@ -12,7 +12,7 @@ public sealed record CreateWorkItemCommand(
     string Description,
     WorkItemType Type,
     Priority Priority,
-    WorkItemStatus Status = WorkItemStatus.ToDo) : ICommand<Guid>;
+    WorkItemStatus Status = WorkItemStatus.Todo) : ICommand<Guid>;
 
 public sealed class CreateWorkItemCommandHandler : ICommandHandler<CreateWorkItemCommand, Guid>
 {

@@ -41,7 +41,7 @@ public sealed class ProjectHomeOverviewBuilder(
         // Completed milestones are dropped, so a completed blocker or run milestone has no title
         // here and shows as "(unknown)" or null.
         var openMilestones = (await milestones.ListByProjectAsync(projectId, cancellationToken))
-            .Where(milestone => milestone.State != MilestoneState.Completed)
+            .Where(milestone => milestone.State != MilestoneState.Delivered)
             .ToList();
         // Jobs and presences are only needed for the delivery view, so they are skipped when the
         // project has no run.
@@ -67,7 +67,7 @@ public sealed class ProjectHomeOverviewBuilder(
             openMilestones.Select(milestone => MilestoneView(milestone, items, activeRuns, milestoneTitles)).ToArray(),
             LatestFailure(run, runJobs, failures),
             items
-                .Where(item => item.BlockedBy.Count > 0 && item.Status != WorkItemStatus.Completed)
+                .Where(item => item.BlockedBy.Count > 0 && item.Status != WorkItemStatus.Done)
                 .Select(item => new ProjectHomeBlockedItem(item.Id.Value, item.Title, item.Status.ToString(),
                     item.BlockedBy.Select(blocker => itemTitles.GetValueOrDefault(blocker, "(unknown)")).ToArray()))
                 .ToArray(),
@@ -86,7 +86,7 @@ public sealed class ProjectHomeOverviewBuilder(
         return new ProjectHomeMilestone(
             milestone.Id.Value,
             milestone.Title,
-            milestoneItems.Count(item => item.Status == WorkItemStatus.Completed),
+            milestoneItems.Count(item => item.Status == WorkItemStatus.Done),
             milestoneItems.Count,
             milestone.State.ToString(),
             milestone.BlockedBy.Select(blocker => milestoneTitles.GetValueOrDefault(blocker, "(unknown)")).ToArray(),
@@ -101,7 +101,7 @@ public sealed class ProjectHomeOverviewBuilder(
         IReadOnlyList<DevelopmentRun> activeRuns) =>
         milestone.State == MilestoneState.Open
         && milestoneItems.Any(item => item.Type != WorkItemType.Epic
-            && item.Status != WorkItemStatus.Completed)
+            && item.Status != WorkItemStatus.Done)
         && activeRuns.All(run => run.MilestoneId != milestone.Id);
 
     private static ProjectHomeFailure? LatestFailure(DevelopmentRun? run, IReadOnlyList<Job> runJobs,

@@ -78,21 +78,21 @@ public sealed class ProjectOverviewStateBuilder(
         // ToDictionary on latestRuns requires at most one latest run per project, or it throws.
         foreach (var (projectId, present) in latestByProject)
         {
-            // AggregateRunning counts any active run, even one that isn't the latest. Job counts
+            // HasActiveRun counts any active run, even one that isn't the latest. Job counts
             // and failure use only the latest run's jobs.
             var activeForProject = activeRuns.Where(run => run.ProjectId == projectId).ToList();
             var projectJobs = runJobs.Where(job => job.RunId == present.Id).ToList();
             // A project with no settings row reports autopilot off with no iteration cap.
             var projectSettings = settingsRows.FirstOrDefault(candidate => candidate.ProjectId == projectId);
             states[projectId] = new ProjectOverviewState(
-                AggregateRunning: activeForProject.Count > 0,
+                HasActiveRun: activeForProject.Count > 0,
                 Run: RunRow(
                     present,
                     await DeliveryViews.RollbackViewAsync(rollbacksByRun.GetValueOrDefault(present.Id), users, cancellationToken)),
                 Milestone: Milestone(present, milestonesById, milestoneItems),
-                Jobs: Counts(projectJobs),
+                JobCounts: Counts(projectJobs),
                 LatestFailure: LatestFailure(projectJobs, milestoneItems, failures),
-                AutopilotStarted: projectSettings?.Autopilot == true,
+                AutopilotEnabled: projectSettings?.Autopilot == true,
                 AutopilotMaxIterations: projectSettings?.AutopilotMaxIterations,
                 LastActivityAt: LastActivity(present, projectJobs));
         }
@@ -101,12 +101,12 @@ public sealed class ProjectOverviewStateBuilder(
     }
 
     private static ProjectOverviewState Idle() => new(
-        AggregateRunning: false,
+        HasActiveRun: false,
         Run: null,
         Milestone: null,
-        Jobs: new ProjectOverviewJobCounts(0, 0, 0),
+        JobCounts: new ProjectOverviewJobCounts(0, 0, 0),
         LatestFailure: null,
-        AutopilotStarted: false,
+        AutopilotEnabled: false,
         AutopilotMaxIterations: null,
         LastActivityAt: null);
 
@@ -116,7 +116,7 @@ public sealed class ProjectOverviewStateBuilder(
             run.Id.Value,
             run.Status.ToString(),
             run.Stage.ToString(),
-            run.Stage == RunStage.WaitingForUser,
+            run.Stage == RunStage.AwaitingHuman,
             run.Status == RunStatus.Failed,
             rollbackView);
 

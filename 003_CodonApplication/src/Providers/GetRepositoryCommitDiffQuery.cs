@@ -10,4 +10,4 @@ namespace Codon.Application.Providers;
 public sealed record GetRepositoryCommitDiffQuery(
     ProjectId ProjectId,
     string? Reference,
-    string? Path) : IQuery<GitCodeResult<GitCommitDiff>>;
+    string? Path = null) : IQuery<GitCodeResult<GitCommitDiff>>;

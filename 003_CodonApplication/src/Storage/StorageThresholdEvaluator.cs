@@ -12,13 +12,13 @@ public static class StorageThresholdEvaluator
     /// </summary>
     public static StorageThresholdLevel LevelOf(long freeBytes, long totalBytes, int warningPercent, int criticalPercent)
     {
-        // A zero or negative total counts as Ok rather than critical.
+        // A zero or negative total counts as None rather than critical.
         if (totalBytes <= 0)
-            return StorageThresholdLevel.Ok;
+            return StorageThresholdLevel.None;
 
         if (IsBelow(freeBytes, totalBytes, criticalPercent))
             return StorageThresholdLevel.Critical;
-        return IsBelow(freeBytes, totalBytes, warningPercent) ? StorageThresholdLevel.Low : StorageThresholdLevel.Ok;
+        return IsBelow(freeBytes, totalBytes, warningPercent) ? StorageThresholdLevel.Warning : StorageThresholdLevel.None;
     }
 
     /// <summary>

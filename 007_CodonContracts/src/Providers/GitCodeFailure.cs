@@ -8,5 +8,6 @@ public enum GitCodeFailure
     ProviderUnavailable = 0,
     NotFound = 1,
     RateLimited = 2,
-    Unsupported = 3
+    Unsupported = 3,
+    MalformedResponse = 4
 }
