@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Codon.Application.Agents;
 using Codon.Application.Instance;
-using Codon.Application.Sessions;
 using GitHub.Copilot;
 using GitHub.Copilot.Rpc;
 

@@ -55,7 +55,7 @@ public static class ToolOutputChannel
     /// </returns>
     public static (string Result, bool Trimmed) Window(string path, string toolName,
                                                       string[] lines, int? startLine,
-                                                      int? endLine, int envelope)
+                                                      int? endLine, int envelope = StringEnvelope)
     {
         // Splitting on '\n' leaves one empty final element after a file's last newline, which
         // is not a line. Counting it out keeps the range to lines that exist.
