@@ -80,7 +80,7 @@ public static partial class CommandGuard
     static List<string> Leading(string before, string root)
     {
         var words = PlainWords(before);
-        var tokens = words.Count > 0 ? Words(string.Join(' ', words), root).Tokens : [];
+        var tokens = words.Count > 0 ? Words(string.Join(' ', words), root).words : [];
         var looped = tokens.FindIndex(token => Array.Exists(ExecCommands, value => string.Equals(value, token, StringComparison.OrdinalIgnoreCase)));
 
         // For `find . -exec sh -c`, only the words after the exec action form the command that
