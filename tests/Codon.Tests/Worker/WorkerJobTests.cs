@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Codon.Agents;
+using Codon.Tests.Agents;
 using Codon.Application.Agents;
 using Codon.Application.Instance;
 using Codon.Application.Providers;
@@ -10,13 +11,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
 namespace Codon.Tests.Worker;
-
-/// <summary>The tests that set COPILOT_STANDIN_SCRIPT, which the SDK stand-in reads process-wide.</summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class StandInScriptCollection
-{
-    public const string Name = "Copilot stand-in script";
-}
 
 /// <summary>
 /// A git repository made for one test: a bare remote with <c>main</c> and the job branch
@@ -70,7 +64,8 @@ public sealed class GitRepo : IDisposable
 }
 
 /// <summary>Every job phase, run through JobRunner the way <c>codon run</c> builds it.</summary>
-[Collection(StandInScriptCollection.Name)]
+// COPILOT_STANDIN_SCRIPT is process-wide, so these share the stand-in tests' non-parallel collection.
+[Collection(CopilotStandInCollection.Name)]
 public sealed class WorkerJobTests
 {
     private static AssignJob Job(GitRepo repo, string phase) => new()
