@@ -19,6 +19,9 @@ public sealed class WorkerOptions
     /// <summary>The name the worker announces to the gateway.</summary>
     public string Name { get; set; } = Environment.MachineName;
 
+    /// <summary>The worker connect token the service dials the gateway with; it carries the gateway's URL.</summary>
+    public string? Token { get; set; }
+
     /// <summary>How many jobs the worker runs at once.</summary>
     public int Capacity { get; set; } = 1;
 
