@@ -4,10 +4,18 @@ using Codon.Application.Abstractions.Messaging;
 using Codon.Application.Abstractions.Persistence;
 using Codon.Application.Access;
 using Codon.Application.Assistant;
+using Codon.Application.Delivery;
+using Codon.Application.Providers;
+using Codon.Application.Instance;
 using Codon.Application.Realtime;
+using Codon.Application.Security;
+using Codon.Application.Storage;
 using Codon.Contracts.Assistant;
+using Codon.Contracts.Delivery;
+using Codon.Contracts.Providers;
 using Codon.Domain.Delivery;
 using Codon.Domain.Docs;
+using Codon.Domain.Instance;
 using Codon.Domain.Planning;
 using Codon.Domain.Common;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,7 +46,7 @@ public class Fake<T> : DispatchProxy where T : class
     {
         var parameters = method!.GetParameters();
         var impl = _target?.GetType().GetMethods().FirstOrDefault(m => m.Name == method.Name
-            && m.GetParameters().Length == parameters.Length
+            && method.ReturnType.IsAssignableFrom(m.ReturnType) && m.GetParameters().Length == parameters.Length
             && m.GetParameters().Zip(parameters).All(p => p.First.ParameterType.IsAssignableFrom(p.Second.ParameterType)));
         if (impl is not null)
         {
@@ -76,42 +84,27 @@ public class Repo<T>(Func<T, object> id) where T : class
 /// closed ICommandHandler/IQueryHandler interface, the Application's own services, and in-memory fakes
 /// for the interfaces a server host hands in. Commands and queries go through the real Dispatcher.
 /// </summary>
-public sealed partial class JobHost
+public sealed class JobHost
 {
     public static readonly ProjectId Project = new("acme/app");
 
+    public readonly IDispatcher Dispatcher;
     public readonly List<string> Notices = [];
     public bool Allowed = true, Exists = true, Admin = true;
-    public string ExternalId { get; set; } = "alice";
     public int Saves;
-
-    public bool IsAuthenticated => true;
-    public Task<bool> CanAccessAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
-    public Task<bool> ProjectExistsAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Exists);
-    public Task<bool> IsAdminAsync(CancellationToken ct) => Task.FromResult(Admin);
-    public Task<int> SaveChangesAsync(CancellationToken ct) => Task.FromResult(++Saves);
-
-    public Task<ChatAuthor> GetAsync(string externalId, CancellationToken ct) => Task.FromResult(new ChatAuthor(externalId, externalId, null));
 
     public readonly Repo<WorkItem> WorkItems = new(w => w.Id);
     public readonly Repo<Milestone> Milestones = new(m => m.Id);
     public readonly RunRows Runs = new();
+    public readonly RollbackRows Rollbacks = new();
     public readonly DocRows DocPages = new();
-    public readonly Repo<RunRollbackRecord> Rollbacks = new(r => r.RunId);
+    public readonly JobRows Jobs = new();
+    public readonly ApprovalRows Approvals = new();
+    public readonly EventRows Events = new();
+    public readonly ReviewRows Reviews = new();
+    public readonly Repo<ProjectSettings> Settings = new(s => s.ProjectId);
+    public readonly GitFake Git = new();
 
-    public sealed class RunRows() : Repo<DevelopmentRun>(r => r.Id)
-    {
-        public Task<DevelopmentRun?> GetLatestByMilestoneAsync(MilestoneId id, CancellationToken ct) =>
-            Task.FromResult(Rows.LastOrDefault(r => r.MilestoneId == id));
-    }
-
-    public sealed class DocRows() : Repo<DocPage>(p => p.Id)
-    {
-        public Task<DocPage> FindBySlugAsync(ProjectId projectId, string slug, CancellationToken ct) =>
-            Task.FromResult(Rows.FirstOrDefault(p => p.ProjectId == projectId && p.Slug == slug)!);
-    }
-
-    public readonly IDispatcher Dispatcher;
     private readonly ServiceCollection _services = new();
 
     public JobHost()
@@ -126,17 +119,39 @@ public sealed partial class JobHost
             }
         }
         _services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
+        _services.AddOptions().AddHttpClient();
+        _services.AddSingleton<AppNotificationComposer>().AddSingleton<RunCredentials>().AddSingleton<RepositoryReadService>()
+            .AddSingleton<InstanceSettingsCatalog>().AddSingleton<StorageReclaimGate>()
+            .AddSingleton<IRepositoryReadCache, BoundedRepositoryReadCache>()
+            .AddSingleton<IInstanceSettingsAccessor, InstanceSettingsAccessor>();
+
         Add<ICurrentUser>(this);
         Add<IProjectAccessPolicy>(this);
         Add<IPlatformAdminPolicy>(this);
         Add<IUnitOfWork>(this);
-        Add<IRealtimeNotifier>(null);
+        Add<IUserDirectory>(this);
+        Add<IRuntimePresence>(this);
+        Add<IJobWaitReasons>(this);
+        Add<ISecretProtector>(this);
+        Add<IInstanceSettingsRepository>(this);
         Add<IWorkItemRepository>(WorkItems);
         Add<IMilestoneRepository>(Milestones);
         Add<IDevelopmentRunRepository>(Runs);
         Add<IRunRollbackRepository>(Rollbacks);
-        Add<IUserDirectory>(this);
         Add<IDocPageRepository>(DocPages);
+        Add<IJobRepository>(Jobs);
+        Add<IJobApprovalRepository>(Approvals);
+        Add<IJobEventLog>(Events);
+        Add<IJobReviewRepository>(Reviews);
+        Add<IProjectSettingsRepository>(Settings);
+        Add<IGitCodeReader>(Git);
+        Add<IGitCodeWriter>(Git);
+        Add<IGitRepositoryBrowser>(Git);
+        Add<IRealtimeNotifier>(null);
+        Add<IWorkerApprovalReplySignaller>(null);
+        Add<IWorkerJobSignaller>(null);
+        Add<IDeviceRuntimeNoticeSignaller>(null);
+        Add<IRunCredentialIssuer>(null);
         Dispatcher = new Dispatcher(_services.BuildServiceProvider());
     }
 
@@ -145,4 +160,118 @@ public sealed partial class JobHost
 
     private void Add<TContract>(object? target) where TContract : class =>
         _services.AddSingleton(_ => Fake<TContract>.Of(target, Notices));
+
+    // Access, identity, unit of work, users, presence, secrets and the stored instance settings.
+    public string ExternalId { get; set; } = "alice";
+    public bool IsAuthenticated => true;
+    public Task<bool> CanAccessAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
+    public Task<bool> ProjectExistsAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Exists);
+    public Task<bool> IsAdminAsync(CancellationToken ct) => Task.FromResult(Admin);
+    public Task<int> SaveChangesAsync(CancellationToken ct) => Task.FromResult(++Saves);
+    public Task<ChatAuthor> GetAsync(string externalId, CancellationToken ct) => Task.FromResult(new ChatAuthor(externalId, externalId, null));
+    public Task<IReadOnlyCollection<WorkerPresence>> ListAsync(CancellationToken ct) => Task.FromResult<IReadOnlyCollection<WorkerPresence>>([]);
+    public WaitingReason RunReason(DevelopmentRunId runId) => null!;
+    public WaitingReason JobReason(DevelopmentRunId runId, Guid jobId) => null!;
+    public string Protect(string plaintext) => "enc:" + plaintext;
+    public string Unprotect(string ciphertext) => ciphertext["enc:".Length..];
+    public InstanceSettings? Instance;
+    public Task<InstanceSettings> GetAsync(CancellationToken ct) => Task.FromResult(Instance!);
+    public void Add(InstanceSettings settings) => Instance = settings;
+
+    public sealed class RunRows() : Repo<DevelopmentRun>(r => r.Id)
+    {
+        public Task<DevelopmentRun?> GetLatestByMilestoneAsync(MilestoneId id, CancellationToken ct) =>
+            Task.FromResult(Rows.LastOrDefault(r => r.MilestoneId == id));
+        public Task<DevelopmentRun?> GetActiveByMilestoneAsync(MilestoneId id, CancellationToken ct) =>
+            Task.FromResult(Rows.LastOrDefault(r => r.MilestoneId == id && !r.IsFinished));
+        public Task<RunLocalCredential?> GetLocalCredentialAsync(DevelopmentRunId id, CancellationToken ct) => Task.FromResult<RunLocalCredential?>(null);
+    }
+
+    public sealed class RollbackRows() : Repo<RunRollbackRecord>(r => r.RunId)
+    {
+        public Task<RunRollbackRecord> GetByRunAsync(DevelopmentRunId runId, CancellationToken ct) => GetAsync(runId, ct);
+    }
+
+    public sealed class DocRows() : Repo<DocPage>(p => p.Id)
+    {
+        public Task<DocPage> FindBySlugAsync(ProjectId projectId, string slug, CancellationToken ct) =>
+            Task.FromResult(Rows.FirstOrDefault(p => p.ProjectId == projectId && p.Slug == slug)!);
+    }
+
+    public sealed class JobRows() : Repo<Job>(j => j.Id)
+    {
+        public Task<IReadOnlyList<Job>> ListByRunAsync(DevelopmentRunId runId, CancellationToken ct) => List(j => j.RunId == runId);
+    }
+
+    public sealed class ApprovalRows() : Repo<JobApproval>(a => a.Id)
+    {
+        public Task<JobApproval> GetByRequestAsync(JobId jobId, string requestId, CancellationToken ct) =>
+            Task.FromResult(Rows.FirstOrDefault(a => a.JobId == jobId && a.RequestId == requestId)!);
+        public Task<IReadOnlyList<JobApproval>> ListByJobAsync(JobId jobId, CancellationToken ct) => List(a => a.JobId == jobId);
+        public Task<bool> TryDecideAsync(JobApprovalId id, bool approved, string decidedBy, CancellationToken ct) =>
+            Task.FromResult(Rows.Any(a => a.Id == id && a.IsPending));
+        public Task<IReadOnlySet<JobId>> FindPendingJobIdsAsync(IReadOnlyCollection<JobId> jobIds, CancellationToken ct) =>
+            Task.FromResult<IReadOnlySet<JobId>>(Rows.Where(a => a.IsPending && jobIds.Contains(a.JobId)).Select(a => a.JobId).ToHashSet());
+        public Task<IReadOnlyList<JobApproval>> ExpirePendingByJobAsync(JobId jobId, CancellationToken ct)
+        {
+            var pending = Rows.Where(a => a.JobId == jobId && a.IsPending).ToList();
+            pending.ForEach(a => a.Expire());
+            return Task.FromResult<IReadOnlyList<JobApproval>>(pending);
+        }
+    }
+
+    public sealed class EventRows() : Repo<JobEvent>(e => e.Id)
+    {
+        public Task<JobEvent> AppendAsync(JobId jobId, string kind, string? text, string? data, CancellationToken ct)
+        {
+            Rows.Add(JobEvent.Create(jobId, Rows.Count + 1, kind, text, data));
+            return Task.FromResult(Rows[^1]);
+        }
+        public Task<IReadOnlyList<JobEvent>> ListSinceAsync(JobId jobId, long afterSeq, int limit, CancellationToken ct) =>
+            List(e => e.JobId == jobId && e.Seq > afterSeq);
+    }
+
+    public sealed class ReviewRows() : Repo<JobReviewEntry>(e => e.Id)
+    {
+        public Task<IReadOnlyList<JobReviewEntry>> ListByJobAsync(JobId jobId, CancellationToken ct) => List(e => e.JobId == jobId);
+    }
+
+    /// <summary>One repository: branches, commits by sha with their parents and changed files, and file texts.</summary>
+    public sealed class GitFake
+    {
+        public readonly List<(string Name, string From)> Branches = [];
+        public readonly Dictionary<string, string> Refs = new() { ["main"] = Sha('0') };
+        public readonly Dictionary<string, (GitCommitDetail Commit, GitFileDiff[] Files)> Commits = [];
+        public readonly Dictionary<string, string> Files = [];
+
+        public static string Sha(char c) => new(c, 40);
+
+        public void Commit(char sha, string title, char? parent, params string[] paths)
+        {
+            Commits[Sha(sha)] = (new(Sha(sha), title, "bob", null, parent is { } p ? [Sha(p)] : []),
+                [.. paths.Select(path => new GitFileDiff(path, null, "modified", false, $"+{title}", false))]);
+            Refs["main"] = Sha(sha);
+        }
+
+        public Task<IReadOnlyList<GitBranch>> ListBranchesAsync(string projectId, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<GitBranch>>([new("feature", false, false, null, null), new("main", true, true, null, null)]);
+        public Task CreateBranchAsync(string projectId, string branch, string fromRef, CancellationToken ct)
+        {
+            Branches.Add((branch, fromRef));
+            return Task.CompletedTask;
+        }
+        public Task<GitCodeResult<string>> ResolveRefAsync(string projectId, string reference, CancellationToken ct) =>
+            Task.FromResult(Refs.TryGetValue(reference, out var sha) ? GitCodeResults.FromValue(sha) : GitCodeResults.Fail<string>(GitCodeFailure.NotFound));
+        public Task<GitCodeResult<GitCommitDetail>> GetCommitAsync(string projectId, string reference, CancellationToken ct) =>
+            Task.FromResult(Commits.TryGetValue(reference, out var c) ? GitCodeResults.FromValue(c.Commit) : GitCodeResults.Fail<GitCommitDetail>(GitCodeFailure.NotFound));
+        public Task<GitCodeResult<IReadOnlyList<GitFileDiff>>> GetCommitDiffsAsync(string projectId, string commit, CancellationToken ct) =>
+            Task.FromResult(GitCodeResults.FromValue<IReadOnlyList<GitFileDiff>>(Commits[commit].Files));
+        public Task<GitCodeResult<IReadOnlyList<GitFileDiff>>> CompareRefsAsync(string projectId, string from, string to, CancellationToken ct)
+        {
+            var files = new List<GitFileDiff>();
+            for (var sha = to; sha != from && Commits.TryGetValue(sha, out var c); sha = c.Commit.ParentShas.FirstOrDefault() ?? from)
+                files.AddRange(c.Files);
+            return Task.FromResult(GitCodeResults.FromValue<IReadOnlyList<GitFileDiff>>(files));
+        }
+    }
 }
