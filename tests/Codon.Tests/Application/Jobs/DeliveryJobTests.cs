@@ -2,6 +2,7 @@ using Codon.Application.Abstractions;
 using Codon.Application.Access;
 using Codon.Application.Delivery;
 using Codon.Application.Planning;
+using Codon.Contracts.Delivery;
 using Codon.Domain.Common;
 using Codon.Domain.Delivery;
 using Codon.Domain.Planning;
@@ -94,5 +95,63 @@ public class DeliveryJobTests
         Assert.All(host.Jobs.Rows.Where(j => j.RunId == second.Id), j => Assert.Equal(JobStatus.Cancelled, j.Status));
         Assert.Contains("SignalRunOutcomeAsync", host.Notices);
         await Assert.ThrowsAsync<DomainException>(() => host.Send(new CancelDevelopmentRunCommand(second.Id)));
+    }
+
+    [Fact]
+    public async Task Worker_tokens_enrol_workers_that_are_listed_drained_retired_and_revoked()
+    {
+        var generated = await host.Send(new GenerateWorkerTokenCommand("rack", 30, "http://127.0.0.1:7733"));
+        var identity = await host.Send(new AuthenticateWorkerCommand(generated.Secret));
+        Assert.Equal(generated.Id, identity.TokenId!.Value.Value);
+        var node = WorkerNode.Register(identity.TokenId.Value, "box", ["linux"], 2, new(new HashSet<WorkerExecutionBackend>(), "linux", false));
+        host.Workers.Rows.Add(node);
+
+        await host.Send(new SetWorkerDrainCommand(node.Id, true));
+        var worker = Assert.Single(await host.Query(new ListWorkersQuery()));
+        Assert.Equal(("pairing-code", "rack", "box", true), (worker.Kind, worker.Label, worker.WorkerName, worker.Draining));
+        await host.Send(new RetireWorkerCommand(node.Id));
+        Assert.Empty(host.Workers.Rows);
+        Assert.Empty(await host.Query(new ListWorkersQuery()));
+        Assert.True(Assert.Single(await host.Query(new ListWorkersQuery(IncludeRevoked: true))).Revoked);
+        await Assert.ThrowsAsync<AccessDeniedException>(() => host.Send(new AuthenticateWorkerCommand(generated.Secret)));
+
+        var second = await host.Send(new GenerateWorkerTokenCommand("spare", null, "http://127.0.0.1:7733"));
+        Assert.Equal(second.Id, (await host.Query(new AuthenticateWorkerTokenQuery(second.Secret))).TokenId!.Value.Value);
+        await host.Send(new RevokeWorkerTokenCommand(new WorkerTokenId(second.Id)));
+        await Assert.ThrowsAsync<AccessDeniedException>(() => host.Query(new AuthenticateWorkerTokenQuery(second.Secret)));
+        host.Admin = false;
+        await Assert.ThrowsAsync<AccessDeniedException>(() => host.Query(new ListWorkersQuery()));
+    }
+
+    [Fact]
+    public async Task Project_variables_run_spend_and_commit_reasons_are_served()
+    {
+        await host.Send(new SetProjectVariableCommand(P, "API_URL", "https://api", false));
+        await host.Send(new SetProjectVariableCommand(P, "TOKEN", "abcdefgh12", true));
+        await Assert.ThrowsAsync<DomainException>(() => host.Send(new SetProjectVariableCommand(P, "PIN", "12 34", true)));
+        Assert.Equal([new("API_URL", false, "https://api"), new("TOKEN", true, null!)], await host.Query(new ListProjectVariablesQuery(P)));
+        Assert.Equal("abcdefgh12", await host.Query(new RevealProjectVariableQuery(P, "TOKEN")));
+        await host.Send(new DeleteProjectVariableCommand(P, "TOKEN"));
+        Assert.Null(await host.Query(new RevealProjectVariableQuery(P, "TOKEN")));
+
+        var run = await StartAsync();
+        var settings = ProjectSettings.Create(P);
+        settings.SetItemTokenBudget(1000);
+        host.Settings.Rows.Add(settings);
+        var item = host.Jobs.Rows.First(j => j.RunId == run.Id).WorkItemId!.Value;
+        host.Jobs.Spent[item] = 900;
+        var spend = (await host.Query(new GetRunSpendQuery(run.Id)))!;
+        var itemSpend = Assert.Single(spend.Items);
+        Assert.Equal((900L, 1000L, 100L, SpendStatus.Warning), (spend.SpentTokens, itemSpend.CeilingTokens, itemSpend.RemainingTokens, itemSpend.Status));
+
+        var sha = JobHost.GitFake.Sha('a');
+        host.Git.Files["a.cs"] = "one\ntwo\nthree";
+        host.Git.Blame.Add(new(sha, 1, 3));
+        host.Reasons.Rows.Add(CommitReason.Create(P, sha, "a.cs", 2, 3, "guard the session", "coder", null, item, DateTimeOffset.UtcNow));
+        host.Reasons.Rows.Add(CommitReason.Create(P, JobHost.GitFake.Sha('b'), "a.cs", 1, 1, "overwritten", "coder", null, null, DateTimeOffset.UtcNow.AddDays(-1)));
+        var reasons = await host.Query(new GetCommitReasonsQuery(P, "main", "a.cs", 2, 2));
+        Assert.Equal((true, "guard the session"), (reasons.HasRecordedReason, Assert.Single(reasons.Reasons).Reason));
+        Assert.Equal("guard the session", (await host.Query(new GetLastCommitReasonQuery(P, "main", "a.cs")))!.Reason);
+        await Assert.ThrowsAsync<DomainException>(() => host.Query(new GetLastCommitReasonQuery(P, "main", "gone.cs")));
     }
 }

@@ -72,6 +72,7 @@ public class Repo<T>(Func<T, object> id) where T : class
     public readonly List<T> Rows = [];
 
     public Task<T> GetAsync(object key, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(r => id(r).Equals(key))!);
+    public Task<IReadOnlyList<T>> ListAsync(CancellationToken ct) => List(_ => true);
     public Task<IReadOnlyList<T>> ListByProjectAsync(ProjectId projectId, CancellationToken ct) =>
         List(r => r is IProjectScoped s && s.ProjectId == projectId);
     public void Add(T row) => Rows.Add(row);
@@ -104,6 +105,10 @@ public sealed class JobHost
     public readonly ReviewRows Reviews = new();
     public readonly Repo<ProjectSettings> Settings = new(s => s.ProjectId);
     public readonly GitFake Git = new();
+    public readonly WorkerRows Workers = new();
+    public readonly TokenRows WorkerTokens = new();
+    public readonly VariableRows Variables = new();
+    public readonly ReasonRows Reasons = new();
 
     private readonly ServiceCollection _services = new();
 
@@ -144,10 +149,17 @@ public sealed class JobHost
         Add<IJobEventLog>(Events);
         Add<IJobReviewRepository>(Reviews);
         Add<IProjectSettingsRepository>(Settings);
-        Add<IGitCodeReader>(Git);
+        Add<IGitCodeReader>(Git.Reader);
         Add<IGitCodeWriter>(Git);
         Add<IGitRepositoryBrowser>(Git);
+        Add<IWorkerNodeRepository>(Workers);
+        Add<IWorkerTokenRepository>(WorkerTokens);
+        Add<IDeviceTokenRepository>(new Repo<DeviceToken>(t => t.Id));
+        Add<IWorkerTokenGenerator>(this);
+        Add<IProjectVariableRepository>(Variables);
+        Add<ICommitReasonRepository>(Reasons);
         Add<IRealtimeNotifier>(null);
+        Add<IWorkerEviction>(null);
         Add<IWorkerApprovalReplySignaller>(null);
         Add<IWorkerJobSignaller>(null);
         Add<IDeviceRuntimeNoticeSignaller>(null);
@@ -174,6 +186,8 @@ public sealed class JobHost
     public WaitingReason JobReason(DevelopmentRunId runId, Guid jobId) => null!;
     public string Protect(string plaintext) => "enc:" + plaintext;
     public string Unprotect(string ciphertext) => ciphertext["enc:".Length..];
+    public string NewSecret() => Guid.NewGuid().ToString("N");
+    public string Hash(string secret) => "hash:" + secret;
     public InstanceSettings? Instance;
     public Task<InstanceSettings> GetAsync(CancellationToken ct) => Task.FromResult(Instance!);
     public void Add(InstanceSettings settings) => Instance = settings;
@@ -200,7 +214,37 @@ public sealed class JobHost
 
     public sealed class JobRows() : Repo<Job>(j => j.Id)
     {
+        public readonly Dictionary<WorkItemId, long> Spent = [];
         public Task<IReadOnlyList<Job>> ListByRunAsync(DevelopmentRunId runId, CancellationToken ct) => List(j => j.RunId == runId);
+        public Task<IReadOnlyList<Job>> ListActiveByWorkerAsync(WorkerNodeId workerId, CancellationToken ct) =>
+            List(j => j.AssignedWorkerId == workerId && !j.IsFinished);
+        public Task<IReadOnlyList<RunJobTokenTotal>> SumTokensByWorkItemAsync(DevelopmentRunId runId, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<RunJobTokenTotal>>([.. Rows.Where(j => j.RunId == runId && j.WorkItemId is { } w && Spent.ContainsKey(w))
+                .Select(j => new RunJobTokenTotal(j.WorkItemId, Spent[j.WorkItemId!.Value], 0))]);
+        public Task<IReadOnlyList<RunJobKindTokenTotal>> SumTokensByKindAsync(DevelopmentRunId runId, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<RunJobKindTokenTotal>>([]);
+    }
+
+    public sealed class WorkerRows() : Repo<WorkerNode>(w => w.Id)
+    {
+        public Task<WorkerNode> GetByTokenAsync(WorkerTokenId tokenId, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(w => w.TokenId == tokenId)!);
+    }
+
+    public sealed class TokenRows() : Repo<WorkerToken>(t => t.Id)
+    {
+        public Task<WorkerToken> GetByHashAsync(string hash, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(t => t.TokenHash == hash)!);
+    }
+
+    public sealed class VariableRows() : Repo<ProjectVariable>(v => v.Key)
+    {
+        public Task<ProjectVariable> GetAsync(ProjectId projectId, string key, CancellationToken ct) =>
+            Task.FromResult(Rows.FirstOrDefault(v => v.ProjectId == projectId && v.Key == key)!);
+    }
+
+    public sealed class ReasonRows() : Repo<CommitReason>(r => r.Id)
+    {
+        public Task<IReadOnlyList<CommitReason>> ListForPathAsync(ProjectId projectId, string path, CancellationToken ct) =>
+            List(r => r.ProjectId == projectId && r.Path == path);
     }
 
     public sealed class ApprovalRows() : Repo<JobApproval>(a => a.Id)
@@ -243,6 +287,10 @@ public sealed class JobHost
         public readonly Dictionary<string, string> Refs = new() { ["main"] = Sha('0') };
         public readonly Dictionary<string, (GitCommitDetail Commit, GitFileDiff[] Files)> Commits = [];
         public readonly Dictionary<string, string> Files = [];
+        public readonly List<GitBlameHunk> Blame = [];
+        public readonly GitReader Reader;
+
+        public GitFake() => Reader = new(this);
 
         public static string Sha(char c) => new(c, 40);
 
@@ -253,8 +301,6 @@ public sealed class JobHost
             Refs["main"] = Sha(sha);
         }
 
-        public Task<IReadOnlyList<GitBranch>> ListBranchesAsync(string projectId, CancellationToken ct) =>
-            Task.FromResult<IReadOnlyList<GitBranch>>([new("feature", false, false, null, null), new("main", true, true, null, null)]);
         public Task CreateBranchAsync(string projectId, string branch, string fromRef, CancellationToken ct)
         {
             Branches.Add((branch, fromRef));
@@ -273,5 +319,18 @@ public sealed class JobHost
                 files.AddRange(c.Files);
             return Task.FromResult(GitCodeResults.FromValue<IReadOnlyList<GitFileDiff>>(files));
         }
+    }
+
+    /// <summary>The provider's code reader over the same repository.</summary>
+    public sealed class GitReader(GitFake git)
+    {
+        public Task<IReadOnlyList<GitBranch>> ListBranchesAsync(string projectId, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<GitBranch>>([.. git.Refs.Keys.Select(name => new GitBranch(name, name == "main", false, null, null))]);
+        public Task<GitCodeResult<bool>> ReferenceExistsAsync(string projectId, string reference, CancellationToken ct) =>
+            Task.FromResult(git.Refs.ContainsKey(reference) ? GitCodeResults.FromValue(true) : GitCodeResults.Fail<bool>(GitCodeFailure.NotFound));
+        public Task<GitFile> ReadFileAsync(string projectId, string reference, string path, CancellationToken ct) =>
+            Task.FromResult(git.Files.TryGetValue(path, out var text) ? new GitFile(path, reference, text, false) : null!);
+        public Task<IReadOnlyList<GitBlameHunk>> BlameRangeAsync(string projectId, string reference, string path, int start, int end, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<GitBlameHunk>>(git.Blame);
     }
 }
