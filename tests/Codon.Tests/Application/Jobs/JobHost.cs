@@ -13,6 +13,7 @@ using Codon.Application.Storage;
 using Codon.Contracts.Assistant;
 using Codon.Contracts.Delivery;
 using Codon.Contracts.Providers;
+using Codon.Domain.Assistant;
 using Codon.Domain.Delivery;
 using Codon.Domain.Docs;
 using Codon.Domain.Instance;
@@ -109,6 +110,9 @@ public sealed class JobHost
     public readonly TokenRows WorkerTokens = new();
     public readonly VariableRows Variables = new();
     public readonly ReasonRows Reasons = new();
+    public readonly ConversationRows Conversations = new();
+    public readonly MessageRows Messages = new();
+    public readonly AgentRunRows AgentRuns = new();
 
     private readonly ServiceCollection _services = new();
 
@@ -158,6 +162,14 @@ public sealed class JobHost
         Add<IWorkerTokenGenerator>(this);
         Add<IProjectVariableRepository>(Variables);
         Add<ICommitReasonRepository>(Reasons);
+        Add<IConversationRepository>(Conversations);
+        Add<IChatMessageRepository>(Messages);
+        Add<IAgentRunRepository>(AgentRuns);
+        Add<IRunEventLog>(this);
+        Add<IRunEventPublisher>(null);
+        Add<IAgentRunSignal>(null);
+        Add<IAgentRunCanceller>(null);
+        Add<IAssistantQuestionCoordinator>(null);
         Add<IRealtimeNotifier>(null);
         Add<IWorkerEviction>(null);
         Add<IWorkerApprovalReplySignaller>(null);
@@ -186,6 +198,7 @@ public sealed class JobHost
     public WaitingReason JobReason(DevelopmentRunId runId, Guid jobId) => null!;
     public string Protect(string plaintext) => "enc:" + plaintext;
     public string Unprotect(string ciphertext) => ciphertext["enc:".Length..];
+    public Task<IReadOnlyList<RunEvent>> ListDetailByRunsAsync(IReadOnlyCollection<AgentRunId> runIds, CancellationToken ct) => Task.FromResult<IReadOnlyList<RunEvent>>([]);
     public string NewSecret() => Guid.NewGuid().ToString("N");
     public string Hash(string secret) => "hash:" + secret;
     public InstanceSettings? Instance;
@@ -228,6 +241,26 @@ public sealed class JobHost
     public sealed class WorkerRows() : Repo<WorkerNode>(w => w.Id)
     {
         public Task<WorkerNode> GetByTokenAsync(WorkerTokenId tokenId, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(w => w.TokenId == tokenId)!);
+    }
+
+    public sealed class ConversationRows() : Repo<Conversation>(c => c.Id)
+    {
+        public Task<Conversation> GetByProjectAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(c => c.ProjectId == projectId)!);
+    }
+
+    public sealed class MessageRows() : Repo<ChatMessage>(m => m.Id)
+    {
+        public Task<IReadOnlyList<ChatMessage>> ListByConversationAsync(ConversationId id, CancellationToken ct) => List(m => m.ConversationId == id);
+        public Task<long> NextSequenceAsync(ConversationId id, CancellationToken ct) => Task.FromResult(Rows.Count(m => m.ConversationId == id) == 0 ? 0L : Rows.Max(m => m.Seq) + 1);
+        public Task RemoveAfterAsync(ConversationId id, long seq, CancellationToken ct) => Task.FromResult(Rows.RemoveAll(m => m.ConversationId == id && m.Seq > seq));
+    }
+
+    public sealed class AgentRunRows() : Repo<AgentRun>(r => r.Id)
+    {
+        public Task<AgentRun> GetActiveAsync(ConversationId id, CancellationToken ct) =>
+            Task.FromResult(Rows.FirstOrDefault(r => r.ConversationId == id && r.Status is AgentRunStatus.Queued or AgentRunStatus.Running)!);
+        public Task<IReadOnlyList<AgentRun>> ListEndedByConversationAsync(ConversationId id, CancellationToken ct) =>
+            List(r => r.ConversationId == id && r.Status is not (AgentRunStatus.Queued or AgentRunStatus.Running));
     }
 
     public sealed class TokenRows() : Repo<WorkerToken>(t => t.Id)
