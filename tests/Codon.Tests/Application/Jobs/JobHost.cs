@@ -5,6 +5,7 @@ using Codon.Application.Abstractions.Persistence;
 using Codon.Application.Access;
 using Codon.Application.Assistant;
 using Codon.Application.Delivery;
+using Codon.Application.Diagnostics;
 using Codon.Application.Providers;
 using Codon.Application.Instance;
 using Codon.Application.Realtime;
@@ -15,6 +16,7 @@ using Codon.Contracts.Delivery;
 using Codon.Contracts.Providers;
 using Codon.Domain.Assistant;
 using Codon.Domain.Delivery;
+using Codon.Domain.Diagnostics;
 using Codon.Domain.Docs;
 using Codon.Domain.Instance;
 using Codon.Domain.Planning;
@@ -91,6 +93,7 @@ public sealed class JobHost
     public static readonly ProjectId Project = new("acme/app");
 
     public readonly IDispatcher Dispatcher;
+    public readonly IServiceProvider Services;
     public readonly List<string> Notices = [];
     public bool Allowed = true, Exists = true, Admin = true;
     public int Saves;
@@ -128,10 +131,12 @@ public sealed class JobHost
             }
         }
         _services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
-        _services.AddOptions().AddHttpClient();
+        _services.AddOptions().AddHttpClient().Configure<ReportToolOptions>(o => o.Enabled = true);
         _services.AddSingleton<AppNotificationComposer>().AddSingleton<RunCredentials>().AddSingleton<RepositoryReadService>()
             .AddSingleton<InstanceSettingsCatalog>().AddSingleton<StorageReclaimGate>()
             .AddSingleton<IRepositoryReadCache, BoundedRepositoryReadCache>()
+            .AddSingleton<TriageToolReportService>().AddSingleton<AssistantToolReportAccessGuard>()
+            .AddSingleton<IAgentExecutionContext, AgentExecutionContext>()
             .AddSingleton<IInstanceSettingsAccessor, InstanceSettingsAccessor>();
 
         Add<ICurrentUser>(this);
@@ -170,13 +175,16 @@ public sealed class JobHost
         Add<IAgentRunSignal>(null);
         Add<IAgentRunCanceller>(null);
         Add<IAssistantQuestionCoordinator>(null);
+        Add<IToolReportRepository>(new Repo<ToolReport>(r => r.Id));
+        Add<IProjectAccessChecker>(this);
         Add<IRealtimeNotifier>(null);
         Add<IWorkerEviction>(null);
         Add<IWorkerApprovalReplySignaller>(null);
         Add<IWorkerJobSignaller>(null);
         Add<IDeviceRuntimeNoticeSignaller>(null);
         Add<IRunCredentialIssuer>(null);
-        Dispatcher = new Dispatcher(_services.BuildServiceProvider());
+        Services = _services.BuildServiceProvider();
+        Dispatcher = new Dispatcher(Services);
     }
 
     public Task<TResult> Send<TResult>(ICommand<TResult> command) => Dispatcher.SendAsync(command);
@@ -190,6 +198,7 @@ public sealed class JobHost
     public bool IsAuthenticated => true;
     public Task<bool> CanAccessAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
     public Task<bool> ProjectExistsAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Exists);
+    public Task<bool> CanUserAccessAsync(string userExternalId, ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
     public Task<bool> IsAdminAsync(CancellationToken ct) => Task.FromResult(Admin);
     public Task<int> SaveChangesAsync(CancellationToken ct) => Task.FromResult(++Saves);
     public Task<ChatAuthor> GetAsync(string externalId, CancellationToken ct) => Task.FromResult(new ChatAuthor(externalId, externalId, null));
