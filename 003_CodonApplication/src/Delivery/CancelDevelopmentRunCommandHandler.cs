@@ -85,7 +85,7 @@ public sealed partial class CancelDevelopmentRunCommandHandler : ICommandHandler
             if (job.WorkItemId is { } id && await _workItems.GetAsync(id, cancellationToken) is { } item)
             {
                 // The work item returns to the to-do list so it can be picked up by a later run.
-                item.ChangeStatus(WorkItemStatus.Todo);
+                item.ChangeStatus(WorkItemStatus.Open);
             }
 
             cancelled.Add((job, holdingWorkerSlot));

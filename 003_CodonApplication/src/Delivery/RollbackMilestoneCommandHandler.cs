@@ -100,7 +100,7 @@ public sealed partial class RollbackMilestoneCommandHandler : ICommandHandler<Ro
             // other states keep their status.
             if (item.MilestoneId == run.MilestoneId && item.Type != WorkItemType.Milestone && item.Status == WorkItemStatus.Done)
             {
-                item.ChangeStatus(WorkItemStatus.Todo);
+                item.ChangeStatus(WorkItemStatus.Open);
             }
         }
 

@@ -12,7 +12,7 @@ public sealed record CreateWorkItemCommand(
     string Description,
     WorkItemType Type,
     Priority Priority,
-    WorkItemStatus Status = WorkItemStatus.Todo) : ICommand<Guid>;
+    WorkItemStatus Status = WorkItemStatus.Open) : ICommand<Guid>;
 
 public sealed class CreateWorkItemCommandHandler : ICommandHandler<CreateWorkItemCommand, Guid>
 {

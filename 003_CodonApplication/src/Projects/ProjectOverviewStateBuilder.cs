@@ -142,12 +142,12 @@ public sealed class ProjectOverviewStateBuilder(
     }
 
     /// <summary>
-    /// Leased and Working both count as running. Jobs in any other status are left out of all three
+    /// Assigned and Running both count as running. Jobs in any other status are left out of all three
     /// counts.
     /// </summary>
     private static ProjectOverviewJobCounts Counts(IReadOnlyList<Job> projectJobs) => new(
-        projectJobs.Count(job => job.Status == JobStatus.Queued),
-        projectJobs.Count(job => job.Status is JobStatus.Leased or JobStatus.Working),
+        projectJobs.Count(job => job.Status == JobStatus.Pending),
+        projectJobs.Count(job => job.Status is JobStatus.Assigned or JobStatus.Running),
         projectJobs.Count(job => job.Status == JobStatus.Failed));
 
     private static ProjectOverviewFailure? LatestFailure(

@@ -14,17 +14,7 @@ public class DeliveryJobTests
     private readonly JobHost host = new();
     private static readonly ProjectId P = JobHost.Project;
 
-    private async Task<DevelopmentRun> StartAsync()
-    {
-        var milestone = new MilestoneId(await host.Send(new CreateMilestoneCommand(P, "Login flow", null, null, null, null, [])));
-        foreach (var title in new[] { "Form", "Session" })
-        {
-            var item = await host.Send(new CreateWorkItemCommand(P, title, "", WorkItemType.Task, Priority.None));
-            await host.Send(new AssignWorkItemToMilestoneCommand(new WorkItemId(item), milestone));
-        }
-        var run = await host.Send(new StartMilestoneDevelopmentCommand(P, milestone));
-        return host.Runs.Rows.Single(r => r.Id.Value == run);
-    }
+    private Task<DevelopmentRun> StartAsync() => host.StartRunAsync();
 
     [Fact]
     public async Task Milestone_development_starts_a_run_whose_jobs_take_review_entries_models_and_approvals()

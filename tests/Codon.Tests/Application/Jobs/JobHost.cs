@@ -8,17 +8,21 @@ using Codon.Application.Delivery;
 using Codon.Application.Diagnostics;
 using Codon.Application.Providers;
 using Codon.Application.Instance;
+using Codon.Application.Planning;
+using Codon.Application.Projects;
 using Codon.Application.Realtime;
 using Codon.Application.Security;
 using Codon.Application.Storage;
 using Codon.Contracts.Assistant;
 using Codon.Contracts.Delivery;
 using Codon.Contracts.Providers;
+using Codon.Contracts.Storage;
 using Codon.Domain.Assistant;
 using Codon.Domain.Delivery;
 using Codon.Domain.Diagnostics;
 using Codon.Domain.Docs;
 using Codon.Domain.Instance;
+using Codon.Domain.Storage;
 using Codon.Domain.Planning;
 using Codon.Domain.Common;
 using Microsoft.Extensions.DependencyInjection;
@@ -70,7 +74,7 @@ public class Fake<T> : DispatchProxy where T : class
 }
 
 /// <summary>In-memory rows of one aggregate, looked up by id and project.</summary>
-public class Repo<T>(Func<T, object> id) where T : class
+public class Repo<T>(Func<T, object> id, Func<T, string>? text = null) where T : class
 {
     public readonly List<T> Rows = [];
 
@@ -78,6 +82,8 @@ public class Repo<T>(Func<T, object> id) where T : class
     public Task<IReadOnlyList<T>> ListAsync(CancellationToken ct) => List(_ => true);
     public Task<IReadOnlyList<T>> ListByProjectAsync(ProjectId projectId, CancellationToken ct) =>
         List(r => r is IProjectScoped s && s.ProjectId == projectId);
+    public Task<IReadOnlyList<T>> SearchAsync(IReadOnlyCollection<ProjectId> projectIds, string term, int limit, CancellationToken ct) =>
+        List(r => r is IProjectScoped s && projectIds.Contains(s.ProjectId) && text!(r).Contains(term, StringComparison.OrdinalIgnoreCase));
     public void Add(T row) => Rows.Add(row);
     public void Remove(T row) => Rows.Remove(row);
     protected Task<IReadOnlyList<T>> List(Func<T, bool> where) => Task.FromResult<IReadOnlyList<T>>([.. Rows.Where(where)]);
@@ -98,29 +104,34 @@ public sealed class JobHost
     public bool Allowed = true, Exists = true, Admin = true;
     public int Saves;
 
-    public readonly Repo<WorkItem> WorkItems = new(w => w.Id);
-    public readonly Repo<Milestone> Milestones = new(m => m.Id);
+    public readonly WorkItemRows WorkItems = new();
+    public readonly MilestoneRows Milestones = new();
     public readonly RunRows Runs = new();
     public readonly RollbackRows Rollbacks = new();
     public readonly DocRows DocPages = new();
-    public readonly JobRows Jobs = new();
+    public readonly JobRows Jobs;
     public readonly ApprovalRows Approvals = new();
     public readonly EventRows Events = new();
     public readonly ReviewRows Reviews = new();
-    public readonly Repo<ProjectSettings> Settings = new(s => s.ProjectId);
+    public readonly SettingsRows Settings = new();
     public readonly GitFake Git = new();
     public readonly WorkerRows Workers = new();
     public readonly TokenRows WorkerTokens = new();
     public readonly VariableRows Variables = new();
     public readonly ReasonRows Reasons = new();
     public readonly ConversationRows Conversations = new();
-    public readonly MessageRows Messages = new();
+    public readonly MessageRows Messages;
     public readonly AgentRunRows AgentRuns = new();
+    public readonly StorageFake Storage = new();
+    public readonly Dictionary<string, DateTimeOffset> Cleared = [];
+    public readonly Dictionary<string, IReadOnlyCollection<string>> Muted = [];
 
     private readonly ServiceCollection _services = new();
 
     public JobHost()
     {
+        Jobs = new(WorkItems);
+        Messages = new(Conversations);
         var application = typeof(Dispatcher).Assembly;
         foreach (var type in application.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }))
         {
@@ -136,7 +147,8 @@ public sealed class JobHost
             .AddSingleton<InstanceSettingsCatalog>().AddSingleton<StorageReclaimGate>()
             .AddSingleton<IRepositoryReadCache, BoundedRepositoryReadCache>()
             .AddSingleton<TriageToolReportService>().AddSingleton<AssistantToolReportAccessGuard>()
-            .AddSingleton<IAgentExecutionContext, AgentExecutionContext>()
+            .AddSingleton<IAgentExecutionContext, AgentExecutionContext>().AddSingleton<ProjectOverviewStateBuilder>()
+            .AddSingleton<IHostUsageClient, HostUsageClient>()
             .AddSingleton<IInstanceSettingsAccessor, InstanceSettingsAccessor>();
 
         Add<ICurrentUser>(this);
@@ -177,6 +189,13 @@ public sealed class JobHost
         Add<IAssistantQuestionCoordinator>(null);
         Add<IToolReportRepository>(new Repo<ToolReport>(r => r.Id));
         Add<IProjectAccessChecker>(this);
+        Add<IGitProviderFactory>(this);
+        Add<INotificationAcknowledgementRepository>(this);
+        Add<INotificationMutedKindRepository>(this);
+        Add<IStorageInventory>(Storage);
+        Add<IWorkerReclaimChannel>(Storage);
+        Add<IStorageReclaimRepository>(Storage.Reclaims);
+        Add<IProjectEraser>(null);
         Add<IRealtimeNotifier>(null);
         Add<IWorkerEviction>(null);
         Add<IWorkerApprovalReplySignaller>(null);
@@ -190,6 +209,19 @@ public sealed class JobHost
     public Task<TResult> Send<TResult>(ICommand<TResult> command) => Dispatcher.SendAsync(command);
     public Task<TResult> Query<TResult>(IQuery<TResult> query) => Dispatcher.QueryAsync(query);
 
+    /// <summary>Plans a milestone "Login flow" with the work items Form and Session and starts its development.</summary>
+    public async Task<DevelopmentRun> StartRunAsync()
+    {
+        var milestone = new MilestoneId(await Send(new CreateMilestoneCommand(Project, "Login flow", null, null, null, null, [])));
+        foreach (var title in new[] { "Form", "Session" })
+        {
+            var item = await Send(new CreateWorkItemCommand(Project, title, "", WorkItemType.Task, Priority.None));
+            await Send(new AssignWorkItemToMilestoneCommand(new WorkItemId(item), milestone));
+        }
+        var run = await Send(new StartMilestoneDevelopmentCommand(Project, milestone));
+        return Runs.Rows.Single(r => r.Id.Value == run);
+    }
+
     private void Add<TContract>(object? target) where TContract : class =>
         _services.AddSingleton(_ => Fake<TContract>.Of(target, Notices));
 
@@ -197,6 +229,8 @@ public sealed class JobHost
     public string ExternalId { get; set; } = "alice";
     public bool IsAuthenticated => true;
     public Task<bool> CanAccessAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
+    public Task<ProjectAccessVerdict> CheckAccessVerdictAsync(ProjectId projectId, CancellationToken ct) =>
+        Task.FromResult(Allowed ? ProjectAccessVerdict.Granted : ProjectAccessVerdict.Denied);
     public Task<bool> ProjectExistsAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Exists);
     public Task<bool> CanUserAccessAsync(string userExternalId, ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
     public Task<bool> IsAdminAsync(CancellationToken ct) => Task.FromResult(Admin);
@@ -208,6 +242,14 @@ public sealed class JobHost
     public string Protect(string plaintext) => "enc:" + plaintext;
     public string Unprotect(string ciphertext) => ciphertext["enc:".Length..];
     public Task<IReadOnlyList<RunEvent>> ListDetailByRunsAsync(IReadOnlyCollection<AgentRunId> runIds, CancellationToken ct) => Task.FromResult<IReadOnlyList<RunEvent>>([]);
+    public IGitProvider Resolve() => Fake<IGitProvider>.Of(Git, Notices);
+    public Task AcknowledgeAsync(string userId, IEnumerable<string> families, DateTimeOffset clearedAt, CancellationToken ct)
+    {
+        foreach (var family in families) Cleared[family] = clearedAt;
+        return Task.CompletedTask;
+    }
+    public Task PruneAsync(string userId, int keep, CancellationToken ct) => Task.CompletedTask;
+    public Task SetForUserAsync(string userId, IReadOnlyCollection<string> kinds, CancellationToken ct) => Task.FromResult(Muted[userId] = kinds);
     public string NewSecret() => Guid.NewGuid().ToString("N");
     public string Hash(string secret) => "hash:" + secret;
     public InstanceSettings? Instance;
@@ -220,12 +262,19 @@ public sealed class JobHost
             Task.FromResult(Rows.LastOrDefault(r => r.MilestoneId == id));
         public Task<DevelopmentRun?> GetActiveByMilestoneAsync(MilestoneId id, CancellationToken ct) =>
             Task.FromResult(Rows.LastOrDefault(r => r.MilestoneId == id && !r.IsFinished));
+        public Task<DevelopmentRun?> GetLatestByProjectAsync(ProjectId projectId, CancellationToken ct) =>
+            Task.FromResult(Rows.LastOrDefault(r => r.ProjectId == projectId));
+        public Task<IReadOnlyList<DevelopmentRun>> ListActiveAsync(CancellationToken ct) => List(r => !r.IsFinished);
+        public Task<IReadOnlyList<DevelopmentRun>> ListLatestByProjectsAsync(IReadOnlyCollection<ProjectId> projectIds, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<DevelopmentRun>>([.. Rows.Where(r => projectIds.Contains(r.ProjectId)).GroupBy(r => r.ProjectId).Select(g => g.Last())]);
         public Task<RunLocalCredential?> GetLocalCredentialAsync(DevelopmentRunId id, CancellationToken ct) => Task.FromResult<RunLocalCredential?>(null);
     }
 
     public sealed class RollbackRows() : Repo<RunRollbackRecord>(r => r.RunId)
     {
         public Task<RunRollbackRecord> GetByRunAsync(DevelopmentRunId runId, CancellationToken ct) => GetAsync(runId, ct);
+        public Task<IReadOnlyList<RunRollbackRecord>> ListByRunIdsAsync(IReadOnlyCollection<DevelopmentRunId> runIds, CancellationToken ct) =>
+            List(r => runIds.Contains(r.RunId));
     }
 
     public sealed class DocRows() : Repo<DocPage>(p => p.Id)
@@ -234,8 +283,29 @@ public sealed class JobHost
             Task.FromResult(Rows.FirstOrDefault(p => p.ProjectId == projectId && p.Slug == slug)!);
     }
 
-    public sealed class JobRows() : Repo<Job>(j => j.Id)
+    public sealed class WorkItemRows() : Repo<WorkItem>(w => w.Id, w => w.Title + " " + w.Description)
     {
+        public Task<IReadOnlyList<WorkItem>> ListByMilestoneIdsAsync(IReadOnlyCollection<MilestoneId> ids, CancellationToken ct) =>
+            List(w => w.MilestoneId is { } m && ids.Contains(m));
+    }
+
+    public sealed class MilestoneRows() : Repo<Milestone>(m => m.Id, m => m.Title)
+    {
+        public Task<IReadOnlyList<Milestone>> ListByIdsAsync(IReadOnlyCollection<MilestoneId> ids, CancellationToken ct) => List(m => ids.Contains(m.Id));
+    }
+
+    public sealed class SettingsRows() : Repo<ProjectSettings>(s => s.ProjectId)
+    {
+        public Task<IReadOnlyList<ProjectSettings>> ListByProjectIdsAsync(IReadOnlyCollection<ProjectId> ids, CancellationToken ct) => List(s => ids.Contains(s.ProjectId));
+    }
+
+    public sealed class JobRows(WorkItemRows items) : Repo<Job>(j => j.Id)
+    {
+        public Task<IReadOnlyList<Job>> ListByRunIdsAsync(IReadOnlyCollection<DevelopmentRunId> runIds, CancellationToken ct) => List(j => runIds.Contains(j.RunId));
+        public Task<IReadOnlyList<JobSearchMatch>> SearchAsync(IReadOnlyCollection<ProjectId> projectIds, string term, int limit, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<JobSearchMatch>>([.. Rows.Where(j => projectIds.Contains(j.ProjectId))
+                .Select(j => new JobSearchMatch(j, items.Rows.FirstOrDefault(w => w.Id == j.WorkItemId)?.Title ?? ""))
+                .Where(m => m.WorkItemTitle.Contains(term, StringComparison.OrdinalIgnoreCase))]);
         public readonly Dictionary<WorkItemId, long> Spent = [];
         public Task<IReadOnlyList<Job>> ListByRunAsync(DevelopmentRunId runId, CancellationToken ct) => List(j => j.RunId == runId);
         public Task<IReadOnlyList<Job>> ListActiveByWorkerAsync(WorkerNodeId workerId, CancellationToken ct) =>
@@ -252,15 +322,19 @@ public sealed class JobHost
         public Task<WorkerNode> GetByTokenAsync(WorkerTokenId tokenId, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(w => w.TokenId == tokenId)!);
     }
 
-    public sealed class ConversationRows() : Repo<Conversation>(c => c.Id)
+    public sealed class ConversationRows() : Repo<Conversation>(c => c.Id, c => c.Title ?? "")
     {
         public Task<Conversation> GetByProjectAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Rows.FirstOrDefault(c => c.ProjectId == projectId)!);
     }
 
-    public sealed class MessageRows() : Repo<ChatMessage>(m => m.Id)
+    public sealed class MessageRows(ConversationRows conversations) : Repo<ChatMessage>(m => m.Id)
     {
         public Task<IReadOnlyList<ChatMessage>> ListByConversationAsync(ConversationId id, CancellationToken ct) => List(m => m.ConversationId == id);
         public Task<long> NextSequenceAsync(ConversationId id, CancellationToken ct) => Task.FromResult(Rows.Count(m => m.ConversationId == id) == 0 ? 0L : Rows.Max(m => m.Seq) + 1);
+        public Task<IReadOnlyList<ChatMessageMatch>> SearchAsync(IReadOnlyCollection<ProjectId> projectIds, string term, int limit, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<ChatMessageMatch>>([.. Rows.Where(m => m.Content.Contains(term, StringComparison.OrdinalIgnoreCase))
+                .Select(m => new ChatMessageMatch(m.ConversationId, conversations.Rows.FirstOrDefault(c => c.Id == m.ConversationId)!, m.Content))
+                .Where(m => m.Conversation is not null && projectIds.Contains(m.Conversation.ProjectId))]);
         public Task RemoveAfterAsync(ConversationId id, long seq, CancellationToken ct) => Task.FromResult(Rows.RemoveAll(m => m.ConversationId == id && m.Seq > seq));
     }
 
@@ -315,6 +389,10 @@ public sealed class JobHost
         }
         public Task<IReadOnlyList<JobEvent>> ListSinceAsync(JobId jobId, long afterSeq, int limit, CancellationToken ct) =>
             List(e => e.JobId == jobId && e.Seq > afterSeq);
+        public Task<IReadOnlyList<JobEvent>> ListRecentByJobIdsAsync(IReadOnlyCollection<JobId> jobIds, int limit, CancellationToken ct) =>
+            Task.FromResult<IReadOnlyList<JobEvent>>([.. Rows.Where(e => jobIds.Contains(e.JobId)).Reverse().Take(limit)]);
+        public Task<IReadOnlyList<JobEvent>> ListLatestStatusAsync(IReadOnlyCollection<JobId> jobIds, CancellationToken ct) =>
+            List(e => jobIds.Contains(e.JobId) && e.Kind == "status");
     }
 
     public sealed class ReviewRows() : Repo<JobReviewEntry>(e => e.Id)
@@ -330,6 +408,9 @@ public sealed class JobHost
         public readonly Dictionary<string, (GitCommitDetail Commit, GitFileDiff[] Files)> Commits = [];
         public readonly Dictionary<string, string> Files = [];
         public readonly List<GitBlameHunk> Blame = [];
+        public readonly List<GitTreeEntry> Tree = [];
+        public readonly List<ExternalProject> Projects = [];
+        public string Type => "in-memory";
         public readonly GitReader Reader;
 
         public GitFake() => Reader = new(this);
@@ -343,6 +424,10 @@ public sealed class JobHost
             Refs["main"] = Sha(sha);
         }
 
+        public Task<IReadOnlyList<ExternalProject>> ListProjectsAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<ExternalProject>>(Projects);
+        public Task<ExternalProject> GetProjectAsync(string projectId, CancellationToken ct) => Task.FromResult(Projects.FirstOrDefault(p => p.ExternalId == projectId)!);
+        public Task<GitCodeResult<GitFile>> ReadFileAsync(string projectId, string reference, string path, CancellationToken ct) =>
+            Task.FromResult(Files.TryGetValue(path, out var text) ? GitCodeResults.FromValue(new GitFile(path, reference, text, false)) : GitCodeResults.Fail<GitFile>(GitCodeFailure.NotFound));
         public Task CreateBranchAsync(string projectId, string branch, string fromRef, CancellationToken ct)
         {
             Branches.Add((branch, fromRef));
@@ -372,7 +457,26 @@ public sealed class JobHost
             Task.FromResult(git.Refs.ContainsKey(reference) ? GitCodeResults.FromValue(true) : GitCodeResults.Fail<bool>(GitCodeFailure.NotFound));
         public Task<GitFile> ReadFileAsync(string projectId, string reference, string path, CancellationToken ct) =>
             Task.FromResult(git.Files.TryGetValue(path, out var text) ? new GitFile(path, reference, text, false) : null!);
+        public Task<GitCodeResult<IReadOnlyList<GitTreeEntry>>> ListTreeAsync(string projectId, string reference, string path, CancellationToken ct) =>
+            Task.FromResult(GitCodeResults.FromValue<IReadOnlyList<GitTreeEntry>>(git.Tree));
         public Task<IReadOnlyList<GitBlameHunk>> BlameRangeAsync(string projectId, string reference, string path, int start, int end, CancellationToken ct) =>
             Task.FromResult<IReadOnlyList<GitBlameHunk>>(git.Blame);
+    }
+
+    /// <summary>The storage inventory, the worker reclaim channel and the reclaim audit.</summary>
+    public sealed class StorageFake
+    {
+        public StorageInventoryView Current { get; set; } = null!;
+        public WorkerReclaimReply? Reply;
+        public readonly ReclaimRows Reclaims = new();
+        public Task NotifyReclaimStartedAsync(string targetId, CancellationToken ct) => Task.CompletedTask;
+        public Task NotifyReclaimCompletedAsync(string targetId, CancellationToken ct) => Task.CompletedTask;
+        public Task<WorkerReclaimDelivery> ReclaimAsync(WorkerNodeId workerId, Guid requestId, IReadOnlyList<string> scopes, CancellationToken ct) =>
+            Task.FromResult(new WorkerReclaimDelivery(Reply is not null, Reply));
+    }
+
+    public sealed class ReclaimRows() : Repo<StorageReclaim>(r => r.Id)
+    {
+        public Task<IReadOnlyList<StorageReclaim>> ListAsync(int limit, CancellationToken ct) => Task.FromResult<IReadOnlyList<StorageReclaim>>([.. Rows.Take(limit)]);
     }
 }

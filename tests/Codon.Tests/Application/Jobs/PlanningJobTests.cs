@@ -14,7 +14,8 @@ public class PlanningJobTests
     [Fact]
     public async Task Work_items_are_added_edited_and_moved_on_the_board()
     {
-        var first = new WorkItemId(await host.Send(new AddWorkItemCommand(P, WorkItemStatus.Open, "Login", "form")));
+        // Created with the default status, the first item is counted in the Open lane the second joins.
+        var first = new WorkItemId(await host.Send(new CreateWorkItemCommand(P, "Login", "form", WorkItemType.Task, Priority.None)));
         var second = new WorkItemId(await host.Send(new AddWorkItemCommand(P, WorkItemStatus.Open, "Logout", "")));
         await host.Send(new EditWorkItemDetailsCommand(second, "Sign out", "button", WorkItemType.Bug, Priority.None, 3, null, [], ExpectedVersion: 1));
         await host.Send(new MoveWorkItemCommand(first, WorkItemStatus.InProgress, 0));
