@@ -21,7 +21,8 @@ public class ProjectJobTests
     {
         Assert.Equal(["App", "Web"], (await host.Query(new ListProjectsQuery())).Select(p => p.Name));
         var run = await host.StartRunAsync();
-        var job = host.Jobs.Rows.First(j => j.RunId == run.Id);
+        var form = host.WorkItems.Rows.Single(w => w.Title == "Form").Id;
+        var job = host.Jobs.Rows.Single(j => j.RunId == run.Id && j.WorkItemId == form);
         await host.Events.AppendAsync(job.Id, "log", "compiling", null, default);
 
         var rows = (await host.Query(new GetProjectsOverviewQuery())).ToDictionary(r => r.Project.Id);
