@@ -101,8 +101,7 @@ public sealed class JobHost
     public readonly IDispatcher Dispatcher;
     public readonly IServiceProvider Services;
     public readonly List<string> Notices = [];
-    public bool Allowed = true, Exists = true, Admin = true;
-    public int Saves;
+    public bool Allowed = true, Admin = true;
 
     public readonly WorkItemRows WorkItems = new();
     public readonly MilestoneRows Milestones = new();
@@ -231,10 +230,10 @@ public sealed class JobHost
     public Task<bool> CanAccessAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
     public Task<ProjectAccessVerdict> CheckAccessVerdictAsync(ProjectId projectId, CancellationToken ct) =>
         Task.FromResult(Allowed ? ProjectAccessVerdict.Granted : ProjectAccessVerdict.Denied);
-    public Task<bool> ProjectExistsAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(Exists);
+    public Task<bool> ProjectExistsAsync(ProjectId projectId, CancellationToken ct) => Task.FromResult(true);
     public Task<bool> CanUserAccessAsync(string userExternalId, ProjectId projectId, CancellationToken ct) => Task.FromResult(Allowed);
     public Task<bool> IsAdminAsync(CancellationToken ct) => Task.FromResult(Admin);
-    public Task<int> SaveChangesAsync(CancellationToken ct) => Task.FromResult(++Saves);
+    public Task<int> SaveChangesAsync(CancellationToken ct) => Task.FromResult(1);
     public Task<ChatAuthor> GetAsync(string externalId, CancellationToken ct) => Task.FromResult(new ChatAuthor(externalId, externalId, null));
     public Task<IReadOnlyCollection<WorkerPresence>> ListAsync(CancellationToken ct) => Task.FromResult<IReadOnlyCollection<WorkerPresence>>([]);
     public WaitingReason RunReason(DevelopmentRunId runId) => null!;
