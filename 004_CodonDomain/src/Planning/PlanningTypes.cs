@@ -20,7 +20,6 @@ public enum WorkItemStatus
 {
     Open,
     Draft,
-    Todo,
     InProgress,
     InDevelopment,
     Findings,
