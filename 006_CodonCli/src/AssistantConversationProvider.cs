@@ -9,7 +9,10 @@ internal enum AssistantErrorKind
     Unreachable,
     Unauthorized,
     AccessDenied,
+    /// <summary>The same value as AccessDenied, so a refused join stops the watcher like any denial.</summary>
+    Forbidden = AccessDenied,
     NotFound,
+    BadRequest,
     RateLimited,
     Rejected,
     Failed

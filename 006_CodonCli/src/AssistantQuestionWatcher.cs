@@ -1,7 +1,6 @@
 using System.Net.Http;
 using Codon.Contracts.Assistant;
 using Codon.Contracts.Projects;
-using Codon.Worker.Contracts.V1;
 
 namespace Codon.Cli;
 

@@ -6,53 +6,6 @@ using Codon.Contracts.Delivery;
 
 namespace Codon.Cli;
 
-/// <summary>The identity the server recorded for a worker token. The server carries no
-/// real user account — only a worker-chosen label — so this is that label plus the fixed
-/// account name, both shown by <c>codon whoami</c>.</summary>
-internal sealed record VerifiedUser(string UserName, string Label);
-
-/// <summary>
-/// The outcome of checking a worker token against the server (ADR-035). Three states,
-/// because conflating "the server says no" with "the network blocked us" misreports a
-/// proxy's DPI challenge as a revoked login.
-/// </summary>
-internal enum VerifyStatus
-{
-    /// <summary>The server accepted the token; <see cref="VerifyResult.User"/> carries its identity.</summary>
-    Valid,
-
-    /// <summary>The server answered 401 — the token is unknown or has been revoked.</summary>
-    Invalid,
-
-    /// <summary>No usable answer: a proxy/DPI block, DNS failure, timeout, rate limit, or 5xx.</summary>
-    Unreachable,
-}
-
-/// <summary>Outcome of <see cref="DeviceAuthClient.VerifyAsync"/>.</summary>
-internal sealed record VerifyResult
-{
-    public VerifyStatus Status { get; }
-
-    /// <summary>The account the token authenticates as. Non-null only when <see cref="Status"/> is <see cref="VerifyStatus.Valid"/>.</summary>
-    public VerifiedUser? User { get; }
-
-    /// <summary>Why the check was inconclusive, for a human to read. Non-null only when <see cref="Status"/> is <see cref="VerifyStatus.Unreachable"/>.</summary>
-    public string? Problem { get; }
-
-    /// <summary>
-    /// Private, so only the three factories build results. That keeps User set only for Valid and
-    /// Problem set only for Unreachable.
-    /// </summary>
-    private VerifyResult(VerifyStatus status, VerifiedUser? user, string? problem)
-        => (Status, User, Problem) = (status, user, problem);
-
-    public static VerifyResult Valid(VerifiedUser user) => new(VerifyStatus.Valid, user, null);
-
-    public static VerifyResult Invalid() => new(VerifyStatus.Invalid, null, null);
-
-    public static VerifyResult Unreachable(string problem) => new(VerifyStatus.Unreachable, null, problem);
-}
-
 /// <summary>
 /// HTTP client for device auth verification and connect config fetch — the CLI side
 /// of ADR-035. The server identifies a login by its worker token alone
@@ -123,7 +76,7 @@ internal sealed class DeviceAuthClient : IDisposable
             // values show as "unknown".
             var body = await response.Content.ReadFromJsonAsync<VerifyResponse>(_jsonOptions, cancellationToken);
             return VerifyResult.Valid(new VerifiedUser(
-                UserName: body?.UserName ?? "unknown",
+                Name: body?.UserName ?? "unknown",
                 Label: body?.Label ?? "unknown"));
         }
     }

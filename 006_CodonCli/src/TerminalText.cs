@@ -150,7 +150,7 @@ internal static class TerminalText
         private readonly StringBuilder _line = new();
         private bool _inFence;
 
-        public Writer(TextWriter writer, string prefix, bool dim)
+        public Writer(TextWriter writer, string prefix = "", bool dim = false)
         {
             _writer = writer;
             _prefix = prefix;
