@@ -100,7 +100,7 @@ public sealed partial class RollbackMilestoneCommandHandler : ICommandHandler<Ro
             // other states keep their status.
             if (item.MilestoneId == run.MilestoneId && item.Type != WorkItemType.Milestone && item.Status == WorkItemStatus.Done)
             {
-                item.ChangeStatus(WorkItemStatus.Todo);
+                item.ChangeStatus(WorkItemStatus.Open);
             }
         }
 
@@ -124,8 +124,8 @@ public sealed partial class RollbackMilestoneCommandHandler : ICommandHandler<Ro
         await _composer.RunOutcomeAsync(
             run,
             "milestone-rollback-requested",
-            actor: null,
-            jobId: null,
+            detail: null,
+            action: null,
             message: null,
             cancellationToken);
         return Unit.Value;
