@@ -18,7 +18,18 @@ public sealed class WorkerSession(AsyncDuplexStreamingCall<WorkerMessage, Server
 
     public ServerMessage CurrentMessage => call.ResponseStream.Current;
 
-    public Task<bool> ReadNextAsync(CancellationToken cancellationToken) => call.ResponseStream.MoveNext(cancellationToken);
+    // A read whose wait was cancelled stays pending, message and all, for the next reader. MoveNext
+    // gets no token: cancelling one would cancel the whole call, and the stream outlives each job's
+    // listener.
+    private Task<bool>? _pendingRead;
+
+    public async Task<bool> ReadNextAsync(CancellationToken cancellationToken)
+    {
+        var read = _pendingRead ??= call.ResponseStream.MoveNext(CancellationToken.None);
+        var more = await read.WaitAsync(cancellationToken);
+        _pendingRead = null;
+        return more;
+    }
 
     public async Task SendAsync(WorkerMessage message, CancellationToken cancellationToken)
     {

@@ -37,6 +37,12 @@ public sealed class JobQueue(List<QueuedJob> jobs)
             return taken;
         }
     }
+
+    /// <summary>A job given out but not finished goes back to the front of the queue.</summary>
+    public void Return(QueuedJob job)
+    {
+        lock (jobs) jobs.Insert(0, job);
+    }
 }
 
 public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log) : WorkerGateway.WorkerGatewayBase
@@ -50,44 +56,54 @@ public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log) 
 
         JobRequest? request = null;
         QueuedJob? current = null;
-        await foreach (var message in requestStream.ReadAllAsync(context.CancellationToken))
+        try
         {
-            if (message.PayloadCase != WorkerMessage.PayloadOneofCase.Heartbeat)
-                log.WriteLine($"worker {message.PayloadCase}: {message}");
-            switch (message.PayloadCase)
+            await foreach (var message in requestStream.ReadAllAsync(context.CancellationToken))
             {
-                case WorkerMessage.PayloadOneofCase.JobRequest:
-                    request = message.JobRequest;
-                    current = await AssignAsync(request, responseStream);
-                    // A request for one job that the file does not hold ends the stream.
-                    if (current is null && request.JobId.Length > 0) return;
-                    break;
-                case WorkerMessage.PayloadOneofCase.JobStatus when current is not null
-                    && message.JobStatus.JobId == current.Job.JobId && message.JobStatus.Status != "Running":
-                    var status = message.JobStatus;
-                    await responseStream.WriteAsync(new ServerMessage { RunNotice = new RunNotice
-                    {
-                        RunId = current.Job.JobId, ProjectId = current.Job.ProjectId,
-                        Kind = status.Status == "Failed" ? "job-failed" : "job-finished",
-                        Title = $"Job {current.Job.JobId} {status.Status}",
-                        Message = status.Detail,
-                    } });
-                    // Resident mode: the next matching job follows on the same stream.
-                    current = request!.JobId.Length == 0 ? await AssignAsync(request, responseStream) : null;
-                    break;
-                case WorkerMessage.PayloadOneofCase.FetchReviewEntries:
-                    await responseStream.WriteAsync(new ServerMessage { ReviewEntriesReply = new ReviewEntriesReply
-                    {
-                        RequestId = message.FetchReviewEntries.RequestId, Entries = current?.ReviewEntries ?? string.Empty,
-                    } });
-                    break;
-                case WorkerMessage.PayloadOneofCase.ToolReport:
-                    await responseStream.WriteAsync(new ServerMessage { ToolReportResult = new ToolReportResult
-                    {
-                        RequestId = message.ToolReport.RequestId, Message = "The stand-in server recorded the report.",
-                    } });
-                    break;
+                if (message.PayloadCase != WorkerMessage.PayloadOneofCase.Heartbeat)
+                    log.WriteLine($"worker {message.PayloadCase}: {message}");
+                switch (message.PayloadCase)
+                {
+                    case WorkerMessage.PayloadOneofCase.JobRequest:
+                        request = message.JobRequest;
+                        current = await AssignAsync(request, responseStream);
+                        // A request for one job that the file does not hold ends the stream.
+                        if (current is null && request.JobId.Length > 0) return;
+                        break;
+                    case WorkerMessage.PayloadOneofCase.JobStatus when current is not null
+                        && message.JobStatus.JobId == current.Job.JobId && message.JobStatus.Status != "Running":
+                        var status = message.JobStatus;
+                        await responseStream.WriteAsync(new ServerMessage { RunNotice = new RunNotice
+                        {
+                            RunId = current.Job.JobId, ProjectId = current.Job.ProjectId,
+                            Kind = status.Status == "Failed" ? "job-failed" : "job-finished",
+                            Title = $"Job {current.Job.JobId} {status.Status}",
+                            Message = status.Detail,
+                        } });
+                        // A released (cancelled) job is queued again.
+                        if (status.Status == "Cancelled") jobs.Return(current);
+                        // Resident mode: the next matching job follows on the same stream.
+                        current = request!.JobId.Length == 0 ? await AssignAsync(request, responseStream) : null;
+                        break;
+                    case WorkerMessage.PayloadOneofCase.FetchReviewEntries:
+                        await responseStream.WriteAsync(new ServerMessage { ReviewEntriesReply = new ReviewEntriesReply
+                        {
+                            RequestId = message.FetchReviewEntries.RequestId, Entries = current?.ReviewEntries ?? string.Empty,
+                        } });
+                        break;
+                    case WorkerMessage.PayloadOneofCase.ToolReport:
+                        await responseStream.WriteAsync(new ServerMessage { ToolReportResult = new ToolReportResult
+                        {
+                            RequestId = message.ToolReport.RequestId, Message = "The stand-in server recorded the report.",
+                        } });
+                        break;
+                }
             }
+        }
+        finally
+        {
+            // The stream ended while a job was out: it is handed out again on the next request.
+            if (current is not null) jobs.Return(current);
         }
     }
 

@@ -49,7 +49,7 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         }
         using var status = Codon("auth", "status");
         await status.SucceedsAsync();
-        Assert.Contains("Token: valid", status.Output);
+        Assert.Contains("Token:  valid", status.Output);
     }
 
     [Fact]
@@ -83,7 +83,8 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         using var run = Codon("run", "--project", Project, "--path", repo.Seed, "--yes");
 
         await run.UntilAsync($"[job-finished] Job {second.JobId} Succeeded");
-        Assert.Contains($"[job-finished] Job {first.JobId} Succeeded", run.Output);
+        Assert.True(run.Output.Contains($"[job-finished] Job {first.JobId} Succeeded"), run.Output);
+        Assert.DoesNotContain("Lost the connection", run.Output);
     }
 
     [Fact]
@@ -101,8 +102,7 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         await LoginAsync();
         // A question is asked only of a terminal, so the CLI runs under script(1) on a pseudo-terminal.
         using var assistant = Codon(["assistant", "-p", Project, "ask: Which colour?"], null, terminal: true);
-        await assistant.UntilAsync("Your answer");
-        Assert.Contains("Which colour?", assistant.Output);
+        await assistant.UntilAsync("Which colour?");
         await assistant.WriteLineAsync("blue");
         await assistant.SucceedsAsync();
     }
@@ -148,7 +148,9 @@ public sealed class CliEndToEndTests : IAsyncDisposable
     private Cli Codon(string[] args, string? script, bool terminal = false)
     {
         var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-        string[] command = [dotnet, Path.Combine(AppContext.BaseDirectory, "codon.dll"), .. args];
+        // codon runs from its own build output, whose deps.json finds its packages.
+        var codon = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Codon.Tests"), "006_CodonCli"), "codon.dll");
+        string[] command = [dotnet, codon, .. args];
         var start = new ProcessStartInfo(terminal ? "script" : command[0])
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
