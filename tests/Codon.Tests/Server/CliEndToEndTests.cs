@@ -16,7 +16,7 @@ namespace Codon.Tests.Server;
 /// Each codon command that needs a server, run as the real program (codon.dll with its own HOME)
 /// against the stand-in server started here on free loopback ports.
 /// </summary>
-public sealed class CliEndToEndTests : IAsyncDisposable
+public sealed class CliEndToEndTests : IAsyncLifetime
 {
     private const string Project = "demo";
     private readonly string _home = Directory.CreateTempSubdirectory("codon-home-").FullName;
@@ -93,7 +93,8 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         await LoginAsync();
         using var assistant = Codon("assistant", "-p", Project, "hello from the test");
         await assistant.SucceedsAsync();
-        Assert.Contains("hello from the test", assistant.Output);
+        // A line of its own, apart from the "You: …" echo.
+        Assert.Contains("hello from the test", assistant.Lines);
     }
 
     [Fact]
@@ -105,6 +106,7 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         await assistant.UntilAsync("Which colour?");
         await assistant.WriteLineAsync("blue");
         await assistant.SucceedsAsync();
+        Assert.Contains("blue", assistant.Lines);
     }
 
     private static AssignJob Job(GitRepo repo) => new()
@@ -166,7 +168,9 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         return new Cli(start);
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         if (_server is not null) await _server.DisposeAsync();
         Directory.Delete(_home, recursive: true);
@@ -193,6 +197,8 @@ public sealed class CliEndToEndTests : IAsyncDisposable
         {
             get { lock (_output) return _output.ToString(); }
         }
+
+        public string[] Lines => Output.Split('\n', StringSplitOptions.TrimEntries);
 
         public async Task SucceedsAsync()
         {
