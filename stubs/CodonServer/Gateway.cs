@@ -1,6 +1,6 @@
 // Stand-in for the Codon server, which is not among the parts and is not rebuilt: the worker
-// gateway. It hands out the jobs of --jobs FILE to a matching JobRequest, kept in memory, and
-// prints every message a worker sends except heartbeats.
+// gateway. It hands out the jobs of --jobs FILE to a matching JobRequest (or to a worker service's
+// Hello), kept in memory, and prints every message a worker sends except all but the first heartbeat.
 using System.Text.Json.Nodes;
 using Codon.Worker.Contracts;
 using Google.Protobuf;
@@ -8,28 +8,34 @@ using Grpc.Core;
 
 namespace Codon.StandIn.Server;
 
-/// <summary>A job of the file and the text fetch_review_entries answers for it.</summary>
-public sealed record QueuedJob(AssignJob Job, string ReviewEntries);
+/// <summary>
+/// A job of the file, the text fetch_review_entries answers for it, and the event kind on whose
+/// first report the server cancels it (none: never).
+/// </summary>
+public sealed record QueuedJob(AssignJob Job, string ReviewEntries, string? CancelOn = null);
 
 /// <summary>The jobs of --jobs FILE in file order; each one is handed out once.</summary>
 public sealed class JobQueue(List<QueuedJob> jobs)
 {
     /// <summary>
     /// The file is a JSON array of AssignJob in protobuf JSON. An item may also carry
-    /// "reviewEntries", a string that is not an AssignJob field and is taken off before parsing.
+    /// "reviewEntries" and "cancelOn", strings that are not AssignJob fields and are taken off before parsing.
     /// </summary>
     public static JobQueue Load(string path) => new([.. JsonNode.Parse(File.ReadAllText(path))!.AsArray().Select(node =>
     {
         var item = node!.AsObject();
         item.Remove("reviewEntries", out var entries);
-        return new QueuedJob(JsonParser.Default.Parse<AssignJob>(item.ToJsonString()), entries?.GetValue<string>() ?? string.Empty);
+        item.Remove("cancelOn", out var cancelOn);
+        return new QueuedJob(JsonParser.Default.Parse<AssignJob>(item.ToJsonString()), entries?.GetValue<string>() ?? string.Empty,
+            cancelOn?.GetValue<string>());
     })]);
 
     public QueuedJob? Take(JobRequest request)
     {
         lock (jobs)
         {
-            var index = jobs.FindIndex(q => q.Job.ProjectId == request.ProjectId
+            // A worker service asks for no project: any job suits it.
+            var index = jobs.FindIndex(q => (request.ProjectId.Length == 0 || q.Job.ProjectId == request.ProjectId)
                 && (request.JobId.Length == 0 || string.Equals(q.Job.JobId, request.JobId, StringComparison.OrdinalIgnoreCase)));
             if (index < 0) return null;
             var taken = jobs[index];
@@ -45,7 +51,8 @@ public sealed class JobQueue(List<QueuedJob> jobs)
     }
 }
 
-public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log) : WorkerGateway.WorkerGatewayBase
+/// <summary>The gateway; <c>--reclaim SCOPES</c> (comma-separated) sends a worker service a ReclaimStorage after its Hello.</summary>
+public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log, IConfiguration configuration) : WorkerGateway.WorkerGatewayBase
 {
     public override async Task Connect(IAsyncStreamReader<WorkerMessage> requestStream,
         IServerStreamWriter<ServerMessage> responseStream, ServerCallContext context)
@@ -55,40 +62,60 @@ public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log) 
             throw new RpcException(new Status(StatusCode.Unauthenticated, "A valid bearer token is required."));
 
         JobRequest? request = null;
-        QueuedJob? current = null;
+        // The jobs out on this stream: one for the CLI, up to its capacity for a worker service.
+        var current = new List<QueuedJob>();
+        var cancelled = new HashSet<string>();
+        var heartbeats = 0;
         try
         {
             await foreach (var message in requestStream.ReadAllAsync(context.CancellationToken))
             {
-                if (message.PayloadCase != WorkerMessage.PayloadOneofCase.Heartbeat)
+                if (message.PayloadCase != WorkerMessage.PayloadOneofCase.Heartbeat || heartbeats++ == 0)
                     log.WriteLine($"worker {message.PayloadCase}: {message}");
                 switch (message.PayloadCase)
                 {
                     case WorkerMessage.PayloadOneofCase.JobRequest:
                         request = message.JobRequest;
-                        current = await AssignAsync(request, responseStream);
+                        if (await AssignAsync(request, responseStream) is { } assigned) current.Add(assigned);
                         // A request for one job that the file does not hold ends the stream.
-                        if (current is null && request.JobId.Length > 0) return;
+                        else if (request.JobId.Length > 0) return;
                         break;
-                    case WorkerMessage.PayloadOneofCase.JobStatus when current is not null
-                        && message.JobStatus.JobId == current.Job.JobId && message.JobStatus.Status != "Running":
+                    case WorkerMessage.PayloadOneofCase.Hello when bearer == $"Bearer {tokens.WorkerToken}":
+                        // A worker service asks for no job: it is handed any, up to its capacity.
+                        request = new JobRequest();
+                        while (current.Count < message.Hello.Capacity && await AssignAsync(request, responseStream) is { } next)
+                            current.Add(next);
+                        if (configuration["reclaim"] is { } scopes)
+                            await responseStream.WriteAsync(new ServerMessage { ReclaimStorage = new ReclaimStorage
+                            {
+                                RequestId = Guid.NewGuid().ToString("N"), Scopes = { scopes.Split(',', StringSplitOptions.TrimEntries) },
+                            } });
+                        break;
+                    case WorkerMessage.PayloadOneofCase.JobEvent when current.Find(q => q.Job.JobId == message.JobEvent.JobId)
+                        is { CancelOn: { } kind } running && kind == message.JobEvent.Kind && cancelled.Add(running.Job.JobId):
+                        await responseStream.WriteAsync(new ServerMessage { Cancel = new CancelJob { JobId = running.Job.JobId } });
+                        break;
+                    case WorkerMessage.PayloadOneofCase.JobStatus when current.Find(q => q.Job.JobId == message.JobStatus.JobId)
+                        is { } done && message.JobStatus.Status != "Running":
                         var status = message.JobStatus;
                         await responseStream.WriteAsync(new ServerMessage { RunNotice = new RunNotice
                         {
-                            RunId = current.Job.JobId, ProjectId = current.Job.ProjectId,
+                            RunId = done.Job.JobId, ProjectId = done.Job.ProjectId,
                             Kind = status.Status == "Failed" ? "job-failed" : "job-finished",
-                            Title = $"Job {current.Job.JobId} {status.Status}",
+                            Title = $"Job {done.Job.JobId} {status.Status}",
                             Message = status.Detail,
                         } });
-                        // A released (cancelled) job is queued again.
-                        if (status.Status == "Cancelled") jobs.Return(current);
+                        current.Remove(done);
+                        // A released (cancelled) job is queued again; one the server cancelled is not.
+                        if (status.Status == "Cancelled" && !cancelled.Contains(done.Job.JobId)) jobs.Return(done);
                         // Resident mode: the next matching job follows on the same stream.
-                        current = request!.JobId.Length == 0 ? await AssignAsync(request, responseStream) : null;
+                        if (request!.JobId.Length == 0 && await AssignAsync(request, responseStream) is { } following) current.Add(following);
                         break;
                     case WorkerMessage.PayloadOneofCase.FetchReviewEntries:
                         await responseStream.WriteAsync(new ServerMessage { ReviewEntriesReply = new ReviewEntriesReply
                         {
-                            RequestId = message.FetchReviewEntries.RequestId, Entries = current?.ReviewEntries ?? string.Empty,
+                            RequestId = message.FetchReviewEntries.RequestId,
+                            Entries = current.Find(q => q.Job.JobId == message.FetchReviewEntries.JobId)?.ReviewEntries ?? string.Empty,
                         } });
                         break;
                     case WorkerMessage.PayloadOneofCase.ToolReport:
@@ -102,8 +129,8 @@ public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log) 
         }
         finally
         {
-            // The stream ended while a job was out: it is handed out again on the next request.
-            if (current is not null) jobs.Return(current);
+            // The stream ended while jobs were out: they are handed out again on the next request.
+            current.ForEach(jobs.Return);
         }
     }
 

@@ -25,7 +25,7 @@ public static class StandInServer
         await app.RunAsync();
     }
 
-    /// <summary>Builds the app; args are <c>--port N</c> and <c>--jobs FILE</c>. Tokens are written to <paramref name="log"/>.</summary>
+    /// <summary>Builds the app; args are <c>--port N</c>, <c>--jobs FILE</c> and <c>--reclaim SCOPES</c>. Tokens are written to <paramref name="log"/>.</summary>
     public static WebApplication Build(string[] args, TextWriter log)
     {
         var builder = WebApplication.CreateBuilder(args);
