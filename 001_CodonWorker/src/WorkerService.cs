@@ -34,7 +34,8 @@ public sealed partial class WorkerService(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var token = options.Value.Token;
-        if (!ConnectToken.TryParse(token, out var parts) || parts!.Kind != ConnectToken.WorkerKind)
+        // The token carries the gateway's URL.
+        if (!ConnectToken.TryParse(token, out var parts))
         {
             throw new InvalidOperationException("Worker:Token must be a worker connect token.");
         }
@@ -43,10 +44,11 @@ public sealed partial class WorkerService(
         {
             try
             {
-                await ServeAsync(parts.GatewayUrl, token!, stoppingToken);
+                await ServeAsync(parts!.GatewayUrl, token!, stoppingToken);
             }
             catch (RpcException refused) when (refused.StatusCode is StatusCode.Unauthenticated or StatusCode.PermissionDenied)
             {
+                // A refused token fails the same way on every dial, so the service ends and the host stops.
                 throw;
             }
             catch (Exception) when (stoppingToken.IsCancellationRequested)
@@ -83,7 +85,7 @@ public sealed partial class WorkerService(
         await session.SendAsync(new WorkerMessage { Hello = await HelloAsync(stoppingToken) }, stoppingToken);
 
         using var lifecycle = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-        using var slots = new SemaphoreSlim(Math.Max(1, options.Value.Capacity));
+        using var slots = new SemaphoreSlim(options.Value.Capacity);
         var running = new ConcurrentDictionary<string, CancellationTokenSource>();
         var work = new List<Task> { HeartbeatLoopAsync(session, lifecycle.Token) };
         try
@@ -171,8 +173,8 @@ public sealed partial class WorkerService(
         }
         finally
         {
+            // The source is left to the stream's end, so a cancel racing the job's end never meets it disposed.
             running.TryRemove(job.JobId, out _);
-            cancel.Dispose();
         }
     }
 
