@@ -62,11 +62,9 @@ public enum JobStatus
 {
     Pending,
     Queued,
-    Leased,
     Assigned,
     Running,
     Executing,
-    Working,
     Waiting,
     AwaitingPermission,
     Resuming,
