@@ -13,7 +13,14 @@ namespace Codon.Worker;
 /// </summary>
 public static class WorkerProgram
 {
-    public static Task Main(string[] args) => CreateBuilder(args).Build().RunAsync();
+    /// <summary>Exits 1 when the service gave up (a missing, malformed or refused token), 0 after a stop such as Ctrl+C.</summary>
+    public static async Task<int> Main(string[] args)
+    {
+        var host = CreateBuilder(args).Build();
+        var worker = host.Services.GetServices<IHostedService>().OfType<WorkerService>().Single();
+        await host.RunAsync();
+        return worker.ExecuteTask is { IsFaulted: true } ? 1 : 0;
+    }
 
     public static HostApplicationBuilder CreateBuilder(string[] args)
     {

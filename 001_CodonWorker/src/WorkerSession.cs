@@ -33,10 +33,11 @@ public sealed class WorkerSession(AsyncDuplexStreamingCall<WorkerMessage, Server
 
     public async Task SendAsync(WorkerMessage message, CancellationToken cancellationToken)
     {
+        // The token bounds only the wait for the gate: like a read's, a write's token would cancel the whole call.
         await _sendGate.WaitAsync(cancellationToken);
         try
         {
-            await call.RequestStream.WriteAsync(message, cancellationToken);
+            await call.RequestStream.WriteAsync(message);
         }
         finally
         {

@@ -104,7 +104,7 @@ public sealed class WorkerServiceTests
             Environment.SetEnvironmentVariable("COPILOT_STANDIN_SCRIPT", null);
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             using var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -193,6 +193,49 @@ public sealed class WorkerServiceTests
         Assert.Equal(10_000, report.Scopes[1].BytesReclaimed);
         Assert.False(Directory.Exists(orphan));
         Assert.Empty(await DockerAsync("ps", "-a"));
+    }
+
+    /// <summary>The stand-in server alone, with the given jobs.</summary>
+    private static async Task<WebApplication> StartServerAsync(string jobs = "[]")
+    {
+        var file = Path.GetTempFileName();
+        await File.WriteAllTextAsync(file, jobs);
+        var server = StandInServer.Build(["--port", Run.FreePort().ToString(), "--jobs", file], TextWriter.Null);
+        File.Delete(file);
+        await server.StartAsync();
+        return server;
+    }
+
+    [Fact]
+    public async Task A_refused_token_ends_the_program_with_a_failure()
+    {
+        await using var server = await StartServerAsync();
+        var token = server.Services.GetRequiredService<ServerTokens>().WorkerToken;
+        // Well formed, but not the secret the server minted.
+        var refused = token[..^1] + (token[^1] == '0' ? '1' : '0');
+
+        Assert.Equal(1, await WorkerProgram.Main(["--Worker:Token=" + refused, "--Logging:LogLevel:Default=None"]));
+    }
+
+    [Fact]
+    public async Task A_job_cancelled_during_its_send_leaves_the_stream_to_the_other_jobs()
+    {
+        var id = Guid.NewGuid().ToString();
+        await using var server = await StartServerAsync($"[{{\"jobId\": \"{id}\"}}]");
+        var tokens = server.Services.GetRequiredService<ServerTokens>();
+        using var channel = Grpc.Net.Client.GrpcChannel.ForAddress(tokens.GatewayUrl);
+        using var call = new WorkerGateway.WorkerGatewayClient(channel).Connect(new Grpc.Core.Metadata { { "authorization", "Bearer " + tokens.WorkerToken } });
+        using var session = new WorkerSession(call);
+
+        // An event too big for one flow-control window is still being written when its job is cancelled.
+        using var job = new CancellationTokenSource();
+        var send = session.SendAsync(new WorkerMessage { JobEvent = new JobTelemetry { JobId = "other", Kind = "log", Text = new string('x', 4 << 20) } }, job.Token);
+        await job.CancelAsync();
+        await send;
+
+        await session.SendAsync(new WorkerMessage { JobRequest = new JobRequest() }, CancellationToken.None);
+        Assert.True(await session.ReadNextAsync(CancellationToken.None));
+        Assert.Equal(id, session.CurrentMessage.Assign.JobId);
     }
 
     [Fact]
