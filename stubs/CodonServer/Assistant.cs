@@ -79,13 +79,14 @@ public sealed class Conversations(IHubContext<AssistantHub> hub)
                 .Select(c => new ConversationSummary(c.Id, c.Title, c.CreatedAt, c.UpdatedAt))];
     }
 
-    // A project has one conversation: starting again returns the one it has.
+    // A project has one conversation: starting again returns the one it has. A blank or missing
+    // title becomes "Assistant"; others are trimmed.
     private Guid Start(string projectId, string? title)
     {
         lock (_gate)
         {
             if (_conversations.Values.FirstOrDefault(c => c.ProjectId == projectId) is { } existing) return existing.Id;
-            var conversation = new Conversation(Guid.NewGuid(), projectId, title);
+            var conversation = new Conversation(Guid.NewGuid(), projectId, string.IsNullOrWhiteSpace(title) ? "Assistant" : title.Trim());
             _conversations[conversation.Id] = conversation;
             return conversation.Id;
         }

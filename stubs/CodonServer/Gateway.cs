@@ -9,25 +9,27 @@ using Grpc.Core;
 namespace Codon.StandIn.Server;
 
 /// <summary>
-/// A job of the file, the text fetch_review_entries answers for it, and the event kind on whose
-/// first report the server cancels it (none: never).
+/// A job of the file, the text fetch_review_entries answers for it, the event kind on whose
+/// first report the server cancels it (none: never), and whether its approval requests are approved.
 /// </summary>
-public sealed record QueuedJob(AssignJob Job, string ReviewEntries, string? CancelOn = null);
+public sealed record QueuedJob(AssignJob Job, string ReviewEntries, string? CancelOn = null, bool Approve = false);
 
 /// <summary>The jobs of --jobs FILE in file order; each one is handed out once.</summary>
 public sealed class JobQueue(List<QueuedJob> jobs)
 {
     /// <summary>
     /// The file is a JSON array of AssignJob in protobuf JSON. An item may also carry
-    /// "reviewEntries" and "cancelOn", strings that are not AssignJob fields and are taken off before parsing.
+    /// "reviewEntries" and "cancelOn", strings, and "approve", a boolean; they are not AssignJob fields and
+    /// are taken off before parsing.
     /// </summary>
     public static JobQueue Load(string path) => new([.. JsonNode.Parse(File.ReadAllText(path))!.AsArray().Select(node =>
     {
         var item = node!.AsObject();
         item.Remove("reviewEntries", out var entries);
         item.Remove("cancelOn", out var cancelOn);
+        item.Remove("approve", out var approve);
         return new QueuedJob(JsonParser.Default.Parse<AssignJob>(item.ToJsonString()), entries?.GetValue<string>() ?? string.Empty,
-            cancelOn?.GetValue<string>());
+            cancelOn?.GetValue<string>(), approve?.GetValue<bool>() ?? false);
     })]);
 
     public QueuedJob? Take(JobRequest request)
@@ -116,6 +118,14 @@ public sealed class Gateway(JobQueue jobs, ServerTokens tokens, TextWriter log, 
                         {
                             RequestId = message.FetchReviewEntries.RequestId,
                             Entries = current.Find(q => q.Job.JobId == message.FetchReviewEntries.JobId)?.ReviewEntries ?? string.Empty,
+                        } });
+                        break;
+                    // No one is here to ask: the job's "approve" answers, and a request for a job not out on this stream gets no reply.
+                    case WorkerMessage.PayloadOneofCase.ApprovalRequest when current.Find(q => q.Job.JobId == message.ApprovalRequest.JobId)
+                        is { } asking:
+                        await responseStream.WriteAsync(new ServerMessage { ApprovalReply = new ApprovalReply
+                        {
+                            RequestId = message.ApprovalRequest.RequestId, Approved = asking.Approve, AnsweredBy = "the stand-in server",
                         } });
                         break;
                     case WorkerMessage.PayloadOneofCase.ToolReport:

@@ -52,25 +52,49 @@ public sealed class CliEndToEndTests : IAsyncLifetime
         Assert.Contains("Token:  valid", status.Output);
     }
 
-    [Fact]
-    public async Task Run_job_of_a_development_job_pushes_its_commit_to_the_remote()
+    /// <summary>
+    /// Logs in with one development job whose stand-in agent plays <paramref name="steps"/>, then writes
+    /// and commits hello.txt; runs it with --job from a pipe and checks that the commit reached the remote.
+    /// </summary>
+    private async Task<string> RunDevelopmentJobAsync(GitRepo repo, params object[] steps)
     {
-        using var repo = await GitRepo.CreateAsync();
         var job = Job(repo);
         job.LlmBaseUrl = "http://127.0.0.1:9/v1";
         job.LlmToken = "stand-in";
         await LoginAsync(job);
         var script = Path.Combine(_home, "script.json");
-        await File.WriteAllTextAsync(script, JsonSerializer.Serialize(new object[]
-        {
+        await File.WriteAllTextAsync(script, JsonSerializer.Serialize<object[]>(
+        [
+            .. steps,
             new { tool = "write", arguments = new { path = "hello.txt", content = "hello\n", reason = "greets the reader" } },
             new { tool = "git_commit", arguments = new { message = "Add hello" } },
-        }));
+        ]));
 
         using var run = Codon(["run", "--project", Project, "--path", repo.Seed, "--job", job.JobId, "--yes"], script);
 
         await run.SucceedsAsync();
         Assert.Equal("Add hello", await repo.RemoteGitAsync("log", "-1", "--format=%s", GitRepo.JobBranch));
+        return run.Output;
+    }
+
+    [Fact]
+    public async Task Run_job_of_a_development_job_pushes_its_commit_to_the_remote()
+    {
+        using var repo = await GitRepo.CreateAsync();
+        await RunDevelopmentJobAsync(repo);
+    }
+
+    [Fact]
+    public async Task Run_job_from_a_pipe_gets_a_refused_approval_and_still_finishes()
+    {
+        using var repo = await GitRepo.CreateAsync();
+        var outside = Path.Combine(_home, "somewhere");
+
+        // Only the server can answer, and the job item does not approve.
+        var output = await RunDevelopmentJobAsync(repo, new { tool = "bash", arguments = new { command = $"touch {outside}" } });
+
+        Assert.Contains("[denied on the web by the stand-in server]", output);
+        Assert.False(File.Exists(outside));
     }
 
     [Fact]
@@ -95,6 +119,11 @@ public sealed class CliEndToEndTests : IAsyncLifetime
         await assistant.SucceedsAsync();
         // A line of its own, apart from the "You: …" echo.
         Assert.Contains("hello from the test", assistant.Lines);
+
+        // The conversation started without a title is titled as the server titles it.
+        using var again = Codon("assistant", "-p", Project, "-n");
+        await again.SucceedsAsync();
+        Assert.Contains("Opened 'Assistant'", again.Output);
     }
 
     [Fact]
