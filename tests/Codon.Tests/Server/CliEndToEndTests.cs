@@ -150,7 +150,7 @@ public sealed class CliEndToEndTests : IAsyncLifetime
     };
 
     // A port whose next port is free too, for the gateway.
-    private static int FreePortPair()
+    internal static int FreePortPair()
     {
         while (true)
         {

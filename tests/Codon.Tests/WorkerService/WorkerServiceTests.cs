@@ -1,9 +1,8 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Codon.StandIn.Server;
+using Codon.Tests.Server;
 using Codon.Tests.Agents;
 using Codon.Tests.Worker;
 using Codon.Worker;
@@ -65,7 +64,7 @@ public sealed class WorkerServiceTests
             var file = Path.Combine(repo.Root, "jobs.json");
             await File.WriteAllTextAsync(file, jobs);
             UseDockerStandIn(repo);
-            run._server = StandInServer.Build(["--port", FreePort().ToString(), "--jobs", file, .. serverArgs], TextWriter.Synchronized(run._log));
+            run._server = StandInServer.Build(["--port", CliEndToEndTests.FreePortPair().ToString(), "--jobs", file, .. serverArgs], TextWriter.Synchronized(run._log));
             await run._server.StartAsync();
             run._worker = WorkerProgram.CreateBuilder([
                 "--Worker:Token=" + run._server.Services.GetRequiredService<ServerTokens>().WorkerToken,
@@ -102,13 +101,6 @@ public sealed class WorkerServiceTests
             await _server.StopAsync();
             await _server.DisposeAsync();
             Environment.SetEnvironmentVariable("COPILOT_STANDIN_SCRIPT", null);
-        }
-
-        public static int FreePort()
-        {
-            using var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
     }
 
@@ -200,7 +192,7 @@ public sealed class WorkerServiceTests
     {
         var file = Path.GetTempFileName();
         await File.WriteAllTextAsync(file, jobs);
-        var server = StandInServer.Build(["--port", Run.FreePort().ToString(), "--jobs", file], TextWriter.Null);
+        var server = StandInServer.Build(["--port", CliEndToEndTests.FreePortPair().ToString(), "--jobs", file], TextWriter.Null);
         File.Delete(file);
         await server.StartAsync();
         return server;
