@@ -84,7 +84,7 @@ public sealed class ChangeReasons(string jobId, string agent, Func<string, strin
 public static class StagedDiff
 {
     private static readonly System.Text.RegularExpressions.Regex FileHeader = new(
-        "^diff --git a/(?:\\{.+ => (?<new>[^}]+)\\}|.+ b/(?<new>.+))$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        "^diff --git \"?a/(?:\\{.+ => (?<new>[^}]+)\\}|.+ (?:\"b/(?<q>.+)\"|b/(?<new>.+)))$", System.Text.RegularExpressions.RegexOptions.Compiled);
     private static readonly System.Text.RegularExpressions.Regex HunkHeader = new(
         @"^@@ -\d+(?:,\d+)? \+(?<start>\d+)(?:,(?<count>\d+))? @@", System.Text.RegularExpressions.RegexOptions.Compiled);
     private static readonly System.Text.RegularExpressions.Regex BinaryHeader = new(
@@ -110,7 +110,7 @@ public static class StagedDiff
             {
                 Commit();
                 // Git quotes paths that carry unusual bytes.
-                path = Unquote(header.Groups["new"].Value);
+                path = Unquote(header.Groups["q"].Success ? "\"" + header.Groups["q"].Value + "\"" : header.Groups["new"].Value);
                 deleted = false;
                 binary = false;
                 continue;

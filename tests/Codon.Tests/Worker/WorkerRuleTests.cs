@@ -45,9 +45,14 @@ public sealed class WorkerRuleTests
             +++ b/new.txt
             @@ -0,0 +1 @@
             +y
+            diff --git "a/caf\303\251 menu.txt" "b/caf\303\251 menu.txt"
+            --- /dev/null
+            +++ "b/caf\303\251 menu.txt"
+            @@ -0,0 +1 @@
+            +z
             """;
         var changed = StagedDiff.Parse(diff);
-        Assert.Equal(["src/app.cs", "old.txt", "new.txt"], changed.Select(file => file.Path));
+        Assert.Equal(["src/app.cs", "old.txt", "new.txt", "café menu.txt"], changed.Select(file => file.Path));
         Assert.Equal([new FileRange(4, 5), new FileRange(21, 21)], changed[0].Ranges);
         Assert.Empty(changed[1].Ranges);
 
@@ -56,9 +61,9 @@ public sealed class WorkerRuleTests
         reasons.Record("old.txt", "obsolete");
         var note = reasons.BuildNote(changed);
 
-        Assert.Equal(["new.txt"], note.Unattributed);
+        Assert.Equal(["new.txt", "café menu.txt"], note.Unattributed);
         Assert.Equal(
-            [("src/app.cs", 4, "adds the pair"), ("src/app.cs", 21, ChangeReasons.Unattributed), ("old.txt", null, "obsolete"), ("new.txt", 1, ChangeReasons.Unattributed)],
+            [("src/app.cs", 4, "adds the pair"), ("src/app.cs", 21, ChangeReasons.Unattributed), ("old.txt", null, "obsolete"), ("new.txt", 1, ChangeReasons.Unattributed), ("café menu.txt", 1, ChangeReasons.Unattributed)],
             note.Lines.Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement)
                 .Select(line => (line.GetProperty("path").GetString(), CodonNotes.GetIntProperty(line, "start"), line.GetProperty("reason").GetString())));
     }
