@@ -322,7 +322,10 @@ public static partial class CommandGuard
         {
             var (name, value) = OptionParts(normalized[i]);
             if (name is "--listen" or "--listen-address")
+            {
                 address = (value ?? NextValue(normalized, ref i) ?? string.Empty).Trim('"', '\'');
+                if (!IsLoopbackHost(address)) return ListenerReason("git daemon");
+            }
         }
 
         if (address is not null) return IsLoopbackHost(address) ? null : ListenerReason("git daemon");
@@ -573,11 +576,11 @@ public static partial class CommandGuard
         if (scheme < 1 || !IsScheme(token[..scheme])) return null;
 
         var authority = token[(scheme + 3)..];
-        var at = authority.LastIndexOf('@');
-        if (at >= 0) authority = authority[(at + 1)..];
-
         var end = authority.IndexOfAny(['/', '?', '#']);
         if (end >= 0) authority = authority[..end];
+
+        var at = authority.LastIndexOf('@');
+        if (at >= 0) authority = authority[(at + 1)..];
 
         // Brackets are kept on an IPv6 host so that `IsIpv6` and `IsLoopbackHost` (`[::1]`)
         // recognise it. An unclosed bracket yields no host.
