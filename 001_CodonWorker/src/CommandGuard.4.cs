@@ -546,7 +546,7 @@ public static partial class CommandGuard
             // A value option ends the scan, because the rest of the cluster is its value, not more
             // options.
             if (ShortOption(valueOptions, token[position])) break;
-            if (ShortOption(codeOptions, token[position])) codeAt = position;
+            if (ShortOption(codeOptions, token[position])) { codeAt = position; break; }
         }
 
         // In `-ne`, a code option `e` leaves an empty tail, meaning the code is the next word.
