@@ -656,7 +656,7 @@ public static partial class CommandGuard
             }
 
             var start = index + 1;
-            while (start < command.Length && (command[start] == '>' || command[start] == '|'))
+            while (start < command.Length && (command[start] == '>' || command[start] == '|' || command[start] == '&'))
             {
                 start++;
             }
