@@ -23,11 +23,11 @@ public static partial class CommandGuard
     /// </summary>
     private static bool Expands(string value)
     {
-        // Single-quoted and braced forms always expand. Other names count when they start with a
+        // Single-quoted, braced and parenthesized forms always expand. Other names count when they start with a
         // letter or underscore, end the value, are followed by quotes, or are followed by $, ., /
         // or \. So "$1/x" counts and "$1a-b" does not.
         if (value.Length < 2 || value[0] != '$') return false;
-        if (value[1] is '\'' or '{') return true;
+        if (value[1] is '\'' or '{' or '(') return true;
         var end = VariableEnd(value);
         var named = char.IsLetter(value[1]) || value[1] == '_';
         var quoted = false;
