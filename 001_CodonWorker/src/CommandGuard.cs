@@ -627,7 +627,7 @@ public static partial class CommandGuard
         while (at > 0 && command[at - 1] is '\t' or ' ') at--;
         // `(` after a name's character (as in `f(`) is a call's opening and leaves no command
         // place; `(` alone or after a blank does.
-        return at == 0 || command[at - 1] != '(' || at >= 2 && !char.IsLetterOrDigit(command[at - 2]) && command[at - 2] != '_';
+        return at == 0 || command[at - 1] != '(' || at < 2 || !char.IsLetterOrDigit(command[at - 2]) && command[at - 2] != '_';
     }
 
     // Whether a wrapper before the word runs it: one that executes its
