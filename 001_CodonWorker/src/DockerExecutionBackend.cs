@@ -132,7 +132,8 @@ public sealed class DockerExecutionBackend(
         // The container goes first, so nothing inside it still uses the bound workspace while it
         // is purged.
         await Sandbox.RemoveAsync(container, cancellationToken, options.CommandTimeout);
-        await Sandbox.PurgeWorkspaceAsync(workspace, options.WorkspaceRoot, options.JobImage, cancellationToken, options.CommandTimeout);
+        if (!preserveWorkspace)
+            await Sandbox.PurgeWorkspaceAsync(workspace, options.WorkspaceRoot, options.JobImage, cancellationToken, options.CommandTimeout);
     }
 
     /// <summary>
