@@ -903,12 +903,14 @@ public sealed partial class JobRunner(IOptions<WorkerOptions> options, IAgentRun
         }
 
         var remote = GitRemote.FromUrl(job.RepoCloneUrl);
-        // The job clone is depth 1, so both sides are fetched 200 commits deep to find the branch
-        // point. If it lies further back on either side, merge-base fails and the base branch tip
-        // is used instead. The deepen result is not checked.
+        // A shallow checkout, such as the depth-1 job clone, has both sides fetched 200 commits
+        // deep to find the branch point. If it lies further back on either side, merge-base fails
+        // and the base branch tip is used instead. The deepen result is not checked.
+        var shallow = await this.IsShallowAsync(workspace, cancellationToken);
+        string[] depth = shallow ? ["--depth", "200"] : [];
         var fetch = await reporter.WhileWorkingAsync("Fetching " + job.BaseBranch + " to find the branch point", token => ProcessRunner.RunAsync(
             "git",
-            ["-C", workspace, "fetch", "--depth", "200", remote.Url, job.BaseBranch + ":" + BaseRef],
+            ["-C", workspace, "fetch", .. depth, remote.Url, job.BaseBranch + ":" + BaseRef],
             token,
             _options.Value.CommandTimeout,
             environment: remote.Environment), cancellationToken);
@@ -918,8 +920,11 @@ public sealed partial class JobRunner(IOptions<WorkerOptions> options, IAgentRun
             return null;
         }
 
-        var deepen = await ProcessRunner.RunAsync("git", ["-C", workspace, "fetch", "--deepen", "200", remote.Url, job.JobBranch], cancellationToken, _options.Value.CommandTimeout, environment: remote.Environment);
-        await reporter.EventAsync("terminal", Secrets.Redact(deepen.Output, job.RepoCloneUrl, "<remote>"), cancellationToken);
+        if (shallow)
+        {
+            var deepen = await ProcessRunner.RunAsync("git", ["-C", workspace, "fetch", "--deepen", "200", remote.Url, job.JobBranch], cancellationToken, _options.Value.CommandTimeout, environment: remote.Environment);
+            await reporter.EventAsync("terminal", Secrets.Redact(deepen.Output, job.RepoCloneUrl, "<remote>"), cancellationToken);
+        }
 
         var mergeBase = await ProcessRunner.RunAsync("git", ["-C", workspace, "merge-base", BaseRef, HeadRef], cancellationToken, _options.Value.CommandTimeout);
         var sha = mergeBase.Output.Trim();

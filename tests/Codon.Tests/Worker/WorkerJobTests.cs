@@ -158,6 +158,25 @@ public sealed class WorkerJobTests
         Assert.Contains(sent, message => message.Note is { Kind: "summary", Text: "One blocking flag." });
     }
 
+    [Fact]
+    public async Task Review_in_a_bound_full_checkout_leaves_its_history_whole()
+    {
+        using var repo = await GitRepo.CreateAsync();
+        // More commits on main than the job clone's fetch depth and its deepening reach together.
+        const string Commit = @"commit refs/heads/main\ncommitter Test <test@localhost> 1700000000 +0000\ndata 4\nstep\n";
+        var history = await ProcessRunner.RunAsync("sh", ["-c", $@"{{ printf '{Commit}from refs/heads/main^0\n\n'; for i in $(seq 400); do printf '{Commit}\n'; done; }} | git fast-import --quiet && git push -q origin main"],
+            CancellationToken.None, workingDirectory: repo.Seed);
+        Assert.True(history.Ok, history.Output);
+        await repo.CommitAsync(GitRepo.JobBranch, "a.txt", "one\nTWO\nthree\n", "Shout two");
+        var job = Job(repo, "review");
+        job.LocalCheckoutPath = repo.Seed;
+        var sent = await RunAsync(repo, job, Tool("post_summary", new { text = "Nothing blocks." }));
+
+        Assert.Equal("Succeeded", Final(sent).Status);
+        Assert.Equal("false", await repo.GitAsync("rev-parse", "--is-shallow-repository"));
+        Assert.Equal("402", await repo.GitAsync("rev-list", "--count", "main"));
+    }
+
     [Theory]
     [InlineData("security", "security")]
     [InlineData("test", "testing")]
