@@ -184,8 +184,11 @@ public sealed class Terminals(IExecutionBackend backend, string authUrl, WorkerO
             "printf '%s\\n' \"$(printf %s \"$2\" | base64 -d)\" > " + ProcessRunner.ShellQuote(Dir) + "/$1.in";
         // $1 is the terminal id and $2 the encoded input. Command substitution drops trailing
         // newlines before one is added, so "ls\n\n" arrives as "ls\n".
-        await backend.ExecAsync("sh", ["-c", script, "_", terminalId, Base64(input)], cancellationToken,
+        var sent = await backend.ExecAsync("sh", ["-c", script, "_", terminalId, Base64(input)], cancellationToken,
             options.CommandTimeout);
+        if (!sent.Ok)
+            return $"Could not send input to terminal {terminalId}; its command may have exited.\n" +
+                   OutputCap.Cap(Redact(sent.Text));
         return $"Sent input to terminal {terminalId}. Use read_terminal to see the result.";
     }
 
