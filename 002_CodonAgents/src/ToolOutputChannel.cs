@@ -107,7 +107,7 @@ public static class ToolOutputChannel
             // Only lines after the first add a joining character. The first line of a window has
             // no separator before it.
             int line = lines[n - 1].Length + (n > first ? 1 : 0);
-            int lineSerialized = SerializedLength(lines[n - 1]) + (n > first ? 1 : 0);
+            int lineSerialized = SerializedLength(lines[n - 1]) + (n > first ? SeparatorSerializedLength / 2 : 0);
             if (textLength + line > maxText || serializedLength + lineSerialized > maxSerialized)
             {
                 break;
@@ -135,7 +135,7 @@ public static class ToolOutputChannel
             // Removes the line and its joining character. This is valid because end > first, so
             // this line was joined with a separator.
             textLength -= lines[end - 1].Length + 1;
-            serializedLength -= SerializedLength(lines[end - 1]) + 1;
+            serializedLength -= SerializedLength(lines[end - 1]) + SeparatorSerializedLength / 2;
             end--;
         }
 

@@ -35,6 +35,15 @@ public sealed class ToolOutputChannelTests
     }
 
     [Fact]
+    public void Many_short_escaped_lines_stay_within_the_serialized_cap()
+    {
+        var (result, trimmed) = ToolOutputChannel.Window("f.txt", "read", Enumerable.Repeat("<", 5000).ToArray(), null, null);
+
+        Assert.True(trimmed);
+        Assert.InRange(System.Text.Json.JsonSerializer.Serialize(result).Length, 0, ToolOutputChannel.MaxSerializedChars);
+    }
+
+    [Fact]
     public void A_first_line_over_the_budget_cannot_be_shown()
     {
         var result = ToolOutputChannel.Window("f.txt", "read", [new string('x', 20_000), "b"], null, null);
