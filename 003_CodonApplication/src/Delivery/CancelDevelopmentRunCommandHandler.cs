@@ -79,8 +79,8 @@ public sealed partial class CancelDevelopmentRunCommandHandler : ICommandHandler
             }
 
             // Read before Cancel so it reflects what the job was doing, not its new cancelled
-            // state. Only queued or executing jobs are stopped on a worker.
-            var holdingWorkerSlot = job.Status is JobStatus.Queued or JobStatus.Executing;
+            // state. Queued or executing jobs, and any job assigned to a worker, are stopped on a worker.
+            var holdingWorkerSlot = job.Status is JobStatus.Queued or JobStatus.Executing || job.AssignedWorkerId is not null;
             job.Cancel();
             if (job.WorkItemId is { } id && await _workItems.GetAsync(id, cancellationToken) is { } item)
             {

@@ -80,10 +80,13 @@ public class DeliveryJobTests
         await host.Send(new RetryMilestoneCommand(second.Id));
         Assert.Equal((JobStatus.Pending, RunStage.Developing), (failed.Status, second.Stage));
 
+        failed.Assign(new WorkerNodeId(Guid.NewGuid()), "b2");
+        failed.MarkRunning();
         await host.Send(new CancelDevelopmentRunCommand(second.Id));
         Assert.Equal(RunStatus.Cancelled, second.Status);
         Assert.All(host.Jobs.Rows.Where(j => j.RunId == second.Id), j => Assert.Equal(JobStatus.Cancelled, j.Status));
         Assert.Contains("SignalRunOutcomeAsync", host.Notices);
+        Assert.Contains("StopJobAsync", host.Notices);
         await Assert.ThrowsAsync<DomainException>(() => host.Send(new CancelDevelopmentRunCommand(second.Id)));
     }
 
