@@ -61,7 +61,9 @@ public static class CommitReasonReport
             // Path is the only required field besides reason. It must be a non-blank string of at
             // most 1024 characters.
             if (root.ValueKind is not System.Text.Json.JsonValueKind.Object
-                || !root.TryGetProperty("path", out var pathValue) || pathValue.GetString() is not { } path
+                || !root.TryGetProperty("path", out var pathValue)
+                || pathValue.ValueKind is not System.Text.Json.JsonValueKind.String
+                || pathValue.GetString() is not { } path
                 || string.IsNullOrWhiteSpace(path)
                 || path.Length > 1024)
             {
