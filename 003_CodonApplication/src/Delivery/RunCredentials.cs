@@ -131,12 +131,12 @@ public sealed partial class RunCredentials(
         while (true)
         {
             gate = Gates.GetOrAdd(runId, _ => new Gate());
-            Interlocked.Increment(ref gate.Holders);
+            var holders = Interlocked.Increment(ref gate.Holders);
 
-            // Another caller's LeaveGate may have evicted this gate after GetOrAdd returned it.
-            // Waiting on a gate no longer in the map would not exclude newer callers, so the loop
-            // retries.
-            if (Gates.GetValueOrDefault(runId) == gate)
+            // Another caller's LeaveGate may have closed (a count below one) or evicted this gate
+            // after GetOrAdd returned it. Waiting on such a gate would not exclude newer callers,
+            // so the loop retries.
+            if (holders > 0 && Gates.GetValueOrDefault(runId) == gate)
             {
                 break;
             }
@@ -165,9 +165,9 @@ public sealed partial class RunCredentials(
     {
         // Only the last holder evicts, and only if the map still holds this same gate.
         if (Interlocked.Decrement(ref gate.Holders) == 0
-            && Gates.TryGetValue(runId, out var current) && ReferenceEquals(current, gate))
+            && Interlocked.CompareExchange(ref gate.Holders, int.MinValue, 0) == 0)
         {
-            Gates.TryRemove(runId, out _);
+            Gates.TryRemove(new KeyValuePair<Guid, Gate>(runId, gate));
         }
     }
 
