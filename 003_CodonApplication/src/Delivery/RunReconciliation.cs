@@ -76,7 +76,7 @@ public static class RunReconciliation
     /// </summary>
     public static bool StuckInDevelopment(IReadOnlyCollection<Job> runJobs, int maxAttempts)
     {
-        var jobs = runJobs.Where(job => !IsTerminal(job.Status)).ToList();
+        var jobs = runJobs.ToList();
         var anyBlocked = jobs.Any(job => job.Status is JobStatus.Pending or JobStatus.Running or JobStatus.Resuming
             || (job.Status == JobStatus.Failed && job.Attempts < maxAttempts));
 
