@@ -152,11 +152,11 @@ internal sealed class AssistantStream : IAssistantConversationStream, IAsyncDisp
         try
         {
             if (!await _hub.InvokeAsync<bool>("JoinConversation", _conversationId.ToString()))
-                failure = JoinFailure;
+                failure = JoinFailure ?? AssistantJoinFailure.ConversationNotFound;
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            failure = JoinFailure;
+            failure = JoinFailure ?? AssistantJoinFailure.ConversationNotFound;
         }
         // Read once into a local so a dispose nulling the event cannot race the null check.
         if (Reconnected is { } reconnected) await reconnected(failure);
