@@ -74,7 +74,16 @@ internal sealed class DeviceAuthClient : IDisposable
 
             // A 200 whose body is JSON null or lacks fields still counts as Valid. The missing
             // values show as "unknown".
-            var body = await response.Content.ReadFromJsonAsync<VerifyResponse>(_jsonOptions, cancellationToken);
+            VerifyResponse? body;
+            try
+            {
+                body = await response.Content.ReadFromJsonAsync<VerifyResponse>(_jsonOptions, cancellationToken);
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+            {
+                // A body that is not JSON (such as a proxy's challenge page) is no usable answer.
+                return VerifyResult.Unreachable(ex.Message);
+            }
             return VerifyResult.Valid(new VerifiedUser(
                 Name: body?.UserName ?? "unknown",
                 Label: body?.Label ?? "unknown"));
