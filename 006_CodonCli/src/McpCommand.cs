@@ -248,15 +248,16 @@ internal static class McpCommand
 
     private static string? FirstExisting(string[] candidates)
     {
-        // On Windows each candidate is tried with every PATHEXT suffix in order, with a fixed list
-        // when PATHEXT is unset. Elsewhere the single empty suffix checks the candidate as it is.
+        // On Windows each candidate is tried as given when it already has an extension, then with
+        // every PATHEXT suffix in order, with a fixed list when PATHEXT is unset. Elsewhere the
+        // single empty suffix checks the candidate as it is.
         var extensions = OperatingSystem.IsWindows()
             ? (Environment.GetEnvironmentVariable("PATHEXT") ?? ".EXE;.CMD;.BAT;.COM")
                 .Split(';', StringSplitOptions.RemoveEmptyEntries)
             : [""];
         foreach (var candidate in candidates)
         {
-            foreach (var extension in extensions)
+            foreach (var extension in OperatingSystem.IsWindows() && Path.HasExtension(candidate) ? extensions.Prepend("") : extensions)
             {
                 var path = candidate + extension;
                 if (!File.Exists(path))
