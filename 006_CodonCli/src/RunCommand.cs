@@ -1154,9 +1154,9 @@ internal static class RunCommand
             await Console.Out.WriteAsync($"[confirm] The agent wants to {action}. Allow? [y/N] ");
             using var web = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var fromWeb = AwaitApprovalAsync(approvals, kind, action, detail, web.Token);
-            // The read runs on the thread pool so the race with the web answer starts at once,
-            // even if the console read completes synchronously.
-            var fromTerminal = Task.Run(async () => await Console.In.ReadLineAsync(web.Token));
+            // The read waits on the shared console reader, so a read that the web answer withdraws
+            // leaves the next typed line to the next prompt instead of swallowing it.
+            var fromTerminal = QuestionPrompt.ReadLineAsync(web.Token);
             // If the web answer has already completed, it wins without waiting on the terminal.
             // Otherwise the first of the two to finish decides. A web failure or a dropped stream
             // also completes fromWeb, as a denial.
@@ -1164,7 +1164,8 @@ internal static class RunCommand
             // This withdraws the losing side. If the terminal answered, the pending web question
             // is cancelled, and AwaitApprovalAsync then returns false, which is ignored.
             web.Cancel();
-            if (ReferenceEquals(race, fromWeb))
+            // A read cancelled with the run leaves the answer to the web side, which then denies.
+            if (ReferenceEquals(race, fromWeb) || fromTerminal.IsCanceled)
             {
                 await Console.Out.WriteLineAsync();
                 return await fromWeb;
