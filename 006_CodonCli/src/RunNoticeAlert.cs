@@ -44,10 +44,10 @@ internal sealed class RunNoticeAlert
     {
         // A blank message adds nothing; otherwise the line reads, for example, "[job-failed] Build
         // — exit 1".
-        Console.Error.WriteLine($"[{notice.Kind}] {notice.Title}{Detail(notice.Message)}");
+        Console.Error.WriteLine($"[{notice.Kind}] {TerminalText.Sanitize(notice.Title)}{Detail(notice.Message)}");
         if (!string.IsNullOrWhiteSpace(notice.ActionUri))
         {
-            Console.Error.WriteLine(notice.ActionUri);
+            Console.Error.WriteLine(TerminalText.Sanitize(notice.ActionUri));
         }
 
         // Notices that need no action stop after the stderr lines, with no bell and no desktop
@@ -73,7 +73,7 @@ internal sealed class RunNoticeAlert
             ? ["-e", "display notification " + AppleString(notice.Message ?? string.Empty) + " with title " + AppleString(notice.Title)]
             : ["-a", "Codon", notice.Title, notice.Message ?? string.Empty];
 
-    private static string Detail(string? message) => string.IsNullOrWhiteSpace(message) ? string.Empty : " — " + message;
+    private static string Detail(string? message) => string.IsNullOrWhiteSpace(message) ? string.Empty : " — " + TerminalText.Sanitize(message);
 
     /// <summary>A double-quoted AppleScript string: backslashes and quotes escaped, line breaks turned into spaces.</summary>
     private static string AppleString(string value) =>
