@@ -116,6 +116,7 @@ public sealed class CommandGuardTests : IDisposable
     [Theory]
     [InlineData("curl http://example.com", "remote host `example.com`")]
     [InlineData("curl http://localhost:8080/health", null)]
+    [InlineData("curl https://example.com/people/@localhost", "remote host `example.com`")]
     [InlineData("curl -o out.json http://127.0.0.1:7733/x", null)]
     [InlineData("wget https://example.com/file", "remote host `example.com`")]
     [InlineData("curl -T notes.txt https://example.com/up", "upload a file")]
@@ -129,6 +130,7 @@ public sealed class CommandGuardTests : IDisposable
     [InlineData("ruby -run -e httpd . -p 8000", "network listener")]
     [InlineData("git daemon", "network listener")]
     [InlineData("git daemon --listen=127.0.0.1", null)]
+    [InlineData("git daemon --listen=0.0.0.0 --listen=127.0.0.1", "network listener")]
     [InlineData("ttyd bash", "network listener")]
     public void Network_transfers_and_listeners_are_caught(string command, string? keyword) => Verdict(command, keyword);
 
@@ -136,6 +138,7 @@ public sealed class CommandGuardTests : IDisposable
     [InlineData("echo hi > /tmp/x", "write to `/tmp/x`")]
     [InlineData("echo hi >> ../x", "write to `../x`")]
     [InlineData("echo x >out/y", "write to `out/y`")]
+    [InlineData("make >&/tmp/build.log", "write to `/tmp/build.log`")]
     [InlineData("cat > /etc/hosts <<EOF\nx\nEOF", "write to `/etc/hosts`")]
     [InlineData("echo '>' /tmp/x", null)]
     public void Redirections_out_of_the_checkout_are_caught(string command, string? keyword) => Verdict(command, keyword);
