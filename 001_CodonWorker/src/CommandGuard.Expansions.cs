@@ -5,16 +5,16 @@ public static partial class CommandGuard
     private static string LocalFileUri(string value)
     {
         if (!value.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) return null;
-        var value2 = value.Substring("file:".Length);
-        if (value2.StartsWith("//", StringComparison.Ordinal))
+        var path = value.Substring("file:".Length);
+        if (path.StartsWith("//", StringComparison.Ordinal))
         {
-            var remainder = value2.Substring("//".Length);
+            var remainder = path.Substring("//".Length);
             var index = remainder.IndexOfAny(['/', '?', '#']);
-            value2 = index < 0 ? string.Empty : remainder.Substring(index);
+            path = index < 0 ? string.Empty : remainder.Substring(index);
         }
-        var index2 = value2.IndexOfAny(['?', '#']);
-        value2 = index2 < 0 ? value2 : value2.Substring(0, index2);
-        return Uri.UnescapeDataString(value2);
+        var queryAt = path.IndexOfAny(['?', '#']);
+        path = queryAt < 0 ? path : path.Substring(0, queryAt);
+        return Uri.UnescapeDataString(path);
     }
 
     /// <summary>

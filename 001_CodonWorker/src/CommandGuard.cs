@@ -165,23 +165,23 @@ public static partial class CommandGuard
                 // previous body. In `cat <<A <<B\n1\nA\n2\nB\n`, B's body begins after the `A`
                 // line, not at `1`.
                 var start = Math.Max(lineEnd < 0 ? command.Length : lineEnd + 1, position);
-                var end2 = start;
+                var lineStart = start;
                 string? body = null;
                 var next = command.Length;
-                while (end2 < command.Length)
+                while (lineStart < command.Length)
                 {
-                    var stop = command.IndexOf('\n', end2);
+                    var stop = command.IndexOf('\n', lineStart);
                     var at = stop < 0 ? command.Length : stop;
-                    var line = command[end2..at].TrimEnd('\r');
+                    var line = command[lineStart..at].TrimEnd('\r');
                     // With `<<-`, leading tabs are ignored only on the terminator line; the body
                     // keeps its own tabs. Trailing `\r` is dropped, so CRLF input still matches.
                     if (line == tag || dashed && line.TrimStart('\t') == tag)
                     {
-                        body = command[start..end2];
+                        body = command[start..lineStart];
                         next = stop < 0 ? command.Length : stop + 1;
                         break;
                     }
-                    end2 = stop < 0 ? command.Length : stop + 1;
+                    lineStart = stop < 0 ? command.Length : stop + 1;
                 }
                 // An unterminated body runs to the end of input
                 body ??= command[start..];

@@ -1311,8 +1311,7 @@ public sealed partial class JobRunner(IOptions<WorkerOptions> options, IAgentRun
     {
         // A detached HEAD is recorded as its full SHA, so the restore returns to the same detached
         // commit.
-        var current = await CurrentBranchAsync(workspace, cancellationToken) ?? await HeadShaAsync(workspace, cancellationToken);
-        return current;
+        return await CurrentBranchAsync(workspace, cancellationToken) ?? await HeadShaAsync(workspace, cancellationToken);
     }
 
     private async Task<string?> CurrentBranchAsync(string workspace, CancellationToken cancellationToken)

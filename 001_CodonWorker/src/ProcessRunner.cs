@@ -101,12 +101,10 @@ public static class ProcessRunner
             // process tree and hand back what it had printed, typed as a timeout
             // rather than as a cancelled run.
             TryKill(process);
-            string out1 = await stdout;
-            string err = await stderr;
-            var partial1 = (out1 + err).Trim();
+            var partial = (await stdout + await stderr).Trim();
             return new ProcessResult(
                 -1,
-                $"{partial1}\n[timed out after {timeout.Value.TotalMinutes:0} min and was killed]".Trim());
+                $"{partial}\n[timed out after {timeout.Value.TotalMinutes:0} min and was killed]".Trim());
         }
         catch (OperationCanceledException)
         {
@@ -114,9 +112,7 @@ public static class ProcessRunner
             throw;
         }
 
-        string out2 = await stdout;
-        string err2 = await stderr;
-        var output = (out2 + err2).Trim();
+        var output = (await stdout + await stderr).Trim();
         return new ProcessResult(process.ExitCode, output);
     }
 
