@@ -433,7 +433,7 @@ public sealed partial class FileTools
                     Name = "read",
                     Description =
                         $"Read a text file {_backend.EnvironmentPhrase}. A bare path is relative to the workspace; {PathAccessNote}. " +
-                        "Returns a window of lines with the total count, capped at 12000 characters; page with startLine/endLine — the header names the next startLine until it says 'end of file'.",
+                        $"Returns a window of lines with the total count, capped at {ToolOutputChannel.MaxTextChars} characters; page with startLine/endLine — the header names the next startLine until it says 'end of file'.",
                 }),
             CopilotTool.DefineTool(
                 ListFilesAsync,
