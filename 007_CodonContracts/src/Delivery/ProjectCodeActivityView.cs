@@ -45,7 +45,7 @@ public sealed record CodeActivityJobView(
 /// A file a job's stream reports editing — path-only (never contents, ADR-0005/0064 #5). The (by
 /// convention) latest edit-shaped event per (job, path) is "in flight", not committed; never asserted
 /// complete. Uncommitted edits are durable in the Job record, so a relaunched app reads a still-on job
-/// back via <c>GET /api/project-code-activity</c> — the connected-host parallel of PWA #500.
+/// back via <c>GET /api/project-code-activity</c>.
 /// </summary>
 /// <param name="Status">create | modify | delete | rename. Unknown path shapes are skipped, not guessed.</param>
 /// <param name="Committed">True once a Committed event covers this path (the latest event of any shape).</param>
