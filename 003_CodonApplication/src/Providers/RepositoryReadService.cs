@@ -394,7 +394,7 @@ public sealed partial class RepositoryReadService
         // The offset is clamped into the buffer, then moved past 10xxxxxx continuation bytes so
         // the window starts on a character boundary. For a two-byte character at bytes 0 and 1,
         // ByteOffset 1 becomes 2.
-        var offset = (int)Math.Clamp(query.ByteOffset ?? 0, 0, bytes.Length);
+        var offset = Math.Clamp(query.ByteOffset ?? 0, 0, bytes.Length);
         while (offset < bytes.Length && (bytes[offset] & 0b1100_0000) == 0b1000_0000) offset++;
         // The sum is done in long so a large ByteLimit cannot overflow int, and Math.Max keeps end
         // at or after offset when ByteLimit is negative. End then steps back off continuation
