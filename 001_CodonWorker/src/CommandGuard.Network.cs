@@ -328,7 +328,8 @@ public static partial class CommandGuard
             }
         }
 
-        if (address is not null) return IsLoopbackHost(address) ? null : ListenerReason("git daemon");
+        // Every address named was loopback.
+        if (address is not null) return null;
         return normalized.Any(token => string.Equals(token, "--inetd", StringComparison.OrdinalIgnoreCase)) ? null : ListenerReason("git daemon");
     }
 

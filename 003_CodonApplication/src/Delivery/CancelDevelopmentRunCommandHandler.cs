@@ -78,9 +78,8 @@ public sealed partial class CancelDevelopmentRunCommandHandler : ICommandHandler
                 continue;
             }
 
-            // Read before Cancel so it reflects what the job was doing, not its new cancelled
-            // state. Queued or executing jobs, and any job assigned to a worker, are stopped on a worker.
-            var holdingWorkerSlot = job.Status is JobStatus.Queued or JobStatus.Executing || job.AssignedWorkerId is not null;
+            // Any job assigned to a worker is stopped on that worker.
+            var holdingWorkerSlot = job.AssignedWorkerId is not null;
             job.Cancel();
             if (job.WorkItemId is { } id && await _workItems.GetAsync(id, cancellationToken) is { } item)
             {
