@@ -81,7 +81,7 @@ public interface IProjectAccessChecker
 /// <summary>Shared adapter between the bool interfaces and the verdict overloads.</summary>
 internal static class ProjectAccessVerdicts
 {
-    /// <summary>Maps a granted answer to Allowed and a refused one to Denied.</summary>
+    /// <summary>Maps a granted answer to Granted and a refused one to Denied.</summary>
     internal static async Task<ProjectAccessVerdict> FromBoolAsync(Task<bool> granted)
     {
         // A faulted check rethrows here rather than turning into Denied. ConfigureAwait(false)

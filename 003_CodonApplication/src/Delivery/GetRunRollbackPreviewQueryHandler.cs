@@ -22,13 +22,13 @@ public sealed class GetRunRollbackPreviewQueryHandler(
     // Safety cap on each walk: a walk that hits it without reaching its stop sha reports `reached` false and `truncated` true.
     private const int MaxCommitWalk = 100;
 
-    public async Task<GitCodeResult<RunRollbackPreview>?> HandleAsync(GetRunRollbackPreviewQuery query, CancellationToken cancellationToken)
+    public async Task<GitCodeResult<RunRollbackPreview>> HandleAsync(GetRunRollbackPreviewQuery query, CancellationToken cancellationToken)
     {
-        // A run that doesn't exist reads back as absent; access is enforced before anything about the run is read.
+        // A run that doesn't exist reads back as a NotFound failure; access is enforced before anything about the run is read.
         var run = await runs.GetAsync(query.RunId, cancellationToken);
         if (run is null)
         {
-            return null;
+            return GitCodeResults.Fail<RunRollbackPreview>(GitCodeFailure.NotFound);
         }
         await access.EnsureCanAccessAsync(run.ProjectId, cancellationToken);
 

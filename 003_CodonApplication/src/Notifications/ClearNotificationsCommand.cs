@@ -28,17 +28,20 @@ public sealed class ClearNotificationsCommandHandler : ICommandHandler<ClearNoti
     private readonly IUnitOfWork _unitOfWork;
     private readonly ICurrentUser _currentUser;
     private readonly IRealtimeNotifier _notifier;
+    private readonly INotificationFeed _feed;
 
     public ClearNotificationsCommandHandler(
         INotificationAcknowledgementRepository acks,
         IUnitOfWork unitOfWork,
         ICurrentUser currentUser,
-        IRealtimeNotifier notifier)
+        IRealtimeNotifier notifier,
+        INotificationFeed feed)
     {
         _acks = acks;
         _unitOfWork = unitOfWork;
         _currentUser = currentUser;
         _notifier = notifier;
+        _feed = feed;
     }
 
     public async Task<Unit> HandleAsync(ClearNotificationsCommand command, CancellationToken cancellationToken)
@@ -49,10 +52,11 @@ public sealed class ClearNotificationsCommandHandler : ICommandHandler<ClearNoti
         }
 
         // A blank family throws before anything is written. Duplicates are dropped so each family
-        // is acknowledged once.
-        var families = command.Families.Select(family => Guard.NotBlank(family, nameof(family))).Distinct().ToList();
-        // Only an empty request reaches this, since blanks have already thrown; it saves nothing
-        // and publishes no event.
+        // is acknowledged once, and only families the feed offers as clearable are kept.
+        var clearable = await _feed.ClearableFamiliesAsync(cancellationToken);
+        var families = command.Families.Select(family => Guard.NotBlank(family, nameof(family))).Distinct().Where(clearable.Contains).ToList();
+        // An empty request, or one naming no clearable family, reaches this (blanks have already
+        // thrown); it saves nothing and publishes no event.
         if (families.Count == 0)
         {
             return Unit.Value;

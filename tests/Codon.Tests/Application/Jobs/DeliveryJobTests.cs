@@ -3,6 +3,7 @@ using Codon.Application.Access;
 using Codon.Application.Delivery;
 using Codon.Application.Planning;
 using Codon.Contracts.Delivery;
+using Codon.Contracts.Providers;
 using Codon.Domain.Common;
 using Codon.Domain.Delivery;
 using Codon.Domain.Planning;
@@ -63,6 +64,7 @@ public class DeliveryJobTests
         Assert.Equal(("merge login flow", true, false), (preview.Merge!.Subject, preview.MergeCommitOnBase, preview.CleanRevertLikely));
         Assert.Equal(["login form"], preview.BroughtInCommits!.Select(c => c.Title));
         Assert.Equal(["hotfix"], preview.ConflictRiskCommits!.Select(c => c.Title));
+        Assert.Equal(GitCodeFailure.NotFound, (await host.Query(new GetRunRollbackPreviewQuery(new DevelopmentRunId(Guid.NewGuid())))).Failure);
 
         await Assert.ThrowsAsync<DomainException>(() => host.Send(new RollbackMilestoneCommand(run.Id, " ")));
         await host.Send(new RollbackMilestoneCommand(run.Id, "broke login"));

@@ -8,6 +8,7 @@ using Codon.Application.Delivery;
 using Codon.Application.Diagnostics;
 using Codon.Application.Providers;
 using Codon.Application.Instance;
+using Codon.Application.Notifications;
 using Codon.Application.Planning;
 using Codon.Application.Projects;
 using Codon.Application.Realtime;
@@ -191,6 +192,7 @@ public sealed class JobHost
         Add<IGitProviderFactory>(this);
         Add<INotificationAcknowledgementRepository>(this);
         Add<INotificationMutedKindRepository>(this);
+        Add<INotificationFeed>(this);
         Add<IStorageInventory>(Storage);
         Add<IWorkerReclaimChannel>(Storage);
         Add<IStorageReclaimRepository>(Storage.Reclaims);
@@ -248,6 +250,7 @@ public sealed class JobHost
         return Task.CompletedTask;
     }
     public Task PruneAsync(string userId, int keep, CancellationToken ct) => Task.CompletedTask;
+    public Task<IReadOnlyCollection<string>> ClearableFamiliesAsync(CancellationToken ct) => Task.FromResult<IReadOnlyCollection<string>>(["job-failed", "run-needs-human"]);
     public Task SetForUserAsync(string userId, IReadOnlyCollection<string> kinds, CancellationToken ct) => Task.FromResult(Muted[userId] = kinds);
     public string NewSecret() => Guid.NewGuid().ToString("N");
     public string Hash(string secret) => "hash:" + secret;

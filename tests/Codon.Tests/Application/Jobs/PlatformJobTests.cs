@@ -40,7 +40,7 @@ public class PlatformJobTests
     [Fact]
     public async Task Notifications_are_cleared_and_kinds_muted_for_the_signed_in_user()
     {
-        await host.Send(new ClearNotificationsCommand(["job-failed", "job-failed", "run-needs-human"]));
+        await host.Send(new ClearNotificationsCommand(["job-failed", "job-failed", "run-needs-human", "forged:1"]));
         Assert.Equal(["job-failed", "run-needs-human"], host.Cleared.Keys.Order());
         Assert.Contains("PublishNotificationsClearedAsync", host.Notices);
         await host.Send(new SetMutedKindsCommand([AppNotificationKind.JobFailed]));
